@@ -1052,7 +1052,7 @@ namespace HowToFishPvp
         private static void HoldFrozen()
         {
             if (PvpBoats.IsRound)
-                PvpBoats.Hold(seatedOnly: true);
+                PvpBoats.Hold(freeze: true);
             if (_freeze.Count == 0) return;
 
             for (int i = 0; i < _freeze.Count; i++)

@@ -1,0 +1,31 @@
+// Runs the example host in its own process with a script of commands and returns what it printed,
+// so each test starts from a fresh game with the plug-in loaded as the loader does it.
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Tests
+{
+    internal static class Host
+    {
+        internal static string Run(string script, int seed = 1)
+        {
+            string dll = Path.Combine(AppContext.BaseDirectory, "Example.dll");
+            string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
+            var psi = new ProcessStartInfo(dotnet, "\"" + dll + "\" --seed " + seed)
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardInput.Write(script.Replace("; ", "\n") + "\n");
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+    }
+}
