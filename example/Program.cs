@@ -6,6 +6,7 @@ using System.IO;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using Steamworks;
 using UnityEngine;
 
 namespace Example
@@ -16,8 +17,10 @@ namespace Example
         {
             int seed = 1;
             for (int i = 0; i + 1 < args.Length; i++)
-                if (args[i] == "--seed" && !int.TryParse(args[i + 1], out seed))
-                    seed = 1;
+            {
+                if (args[i] == "--seed" && !int.TryParse(args[i + 1], out seed)) seed = 1;
+                if (args[i] == "--name") SteamUser.SignIn(SteamUser.GetSteamID().m_SteamID + 1, args[i + 1]);
+            }
             Boot(seed);
 
             bool piped = Console.IsInputRedirected;

@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using HowToFishPvp;
+using Steamworks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,6 +16,74 @@ namespace Example
         internal static void Print()
         {
             Console.WriteLine("time " + Time.time.ToString("0.00") + " frame " + Time.frameCount);
+            Console.WriteLine("session: " + (PvpSession.Queued ? "queued" : "not queued") + ", match " + (PvpSession.MatchRunning ? "running" : "stopped")
+                + ", phase " + PvpSession.Phase + ", round " + PvpSession.Round + "/" + PvpSession.RoundCount + ", length " + PvpSession.RoundSeconds + "s"
+                + ", countdown " + PvpSession.CountdownDisplay + ", seed " + PvpSession.MapSeed + ", flood " + PvpSession.FloodState);
+            Console.WriteLine("banners: \"" + PvpSession.Banner + "\" | \"" + PvpSession.SubBanner + "\" | \"" + PvpSession.CenterBanner.Replace("\n", " ") + "\"");
+            var scores = new List<string>();
+            foreach (var kv in PvpSession.Scores) scores.Add(kv.Key + " " + kv.Value);
+            Console.WriteLine("scores: " + string.Join(", ", scores));
+            GameObject hud = GameObject.Find("HowToFishPvpHud");
+            if (hud != null)
+            {
+                var texts = new List<string>();
+                foreach (TMP_Text t in hud.GetComponentsInChildren<TMP_Text>())
+                    if (!string.IsNullOrEmpty(t.text)) texts.Add(t.text.Replace("\n", " "));
+                Console.WriteLine("hud: " + string.Join(" | ", texts));
+            }
+            if (GUI.Drawn.Count > 0) Console.WriteLine("gui: " + string.Join(" | ", GUI.Drawn).Replace("\n", " "));
+            int from = Math.Max(0, ChatManager.Feed.Count - 6);
+            for (int i = from; i < ChatManager.Feed.Count; i++) Console.WriteLine("chat: " + ChatManager.Feed[i]);
+            SaveManager.ServerSaveObject save = SaveManager.CurServerSave;
+            if (save != null) Console.WriteLine("save: \"" + save.Name + "\" island " + save.SpawnedIsland + " max " + save.MaxIsland);
+            if (Island.CurIsland != null) Console.WriteLine("island: " + Island.CurIsland.name + " (scene build index " + Island.CurIsland.gameObject.scene.buildIndex + ")");
+            CSteamID lobby = SteamManager.CurrentLobbyID;
+            if (lobby.m_SteamID != 0)
+            {
+                var data = new List<string>();
+                foreach (var kv in SteamMatchmaking.AllLobbyData(lobby)) data.Add(kv.Key + "=" + kv.Value);
+                Console.WriteLine("lobby: " + (SteamMatchmaking.IsPublic(lobby) ? "public" : "private") + ", " + SteamMatchmaking.GetNumLobbyMembers(lobby) + " members" + (data.Count > 0 ? ", " + string.Join(", ", data) : ""));
+            }
+            foreach (Player p in PlayerManager.Players)
+            {
+                if (p == null) continue;
+                string line = "player " + p.SteamName + " at " + p.transform.position + " hp " + (p.Vitals != null ? p.Vitals.Health : 0);
+                if (p.Dying != null && p.Dying.IsDead) line += " dead";
+                if (p.Holding != null && p.Holding.HeldItem != null) line += " holding " + p.Holding.HeldItem.name;
+                if (p == Player.LocalPlayer) line += " (you)";
+                Console.WriteLine(line);
+            }
+            if (PlayerUI.DeathUIShown) Console.WriteLine("screen: you died");
+            Player me = Player.LocalPlayer;
+            if (me != null && me.DeathCam != null && me.DeathCam.Cam != null && me.DeathCam.Cam.gameObject.activeInHierarchy)
+            {
+                Transform cam = me.DeathCam.Cam.transform;
+                Console.WriteLine("camera: death cam at " + cam.position + " looking " + cam.forward);
+            }
+            foreach (GameObject root in Roots())
+                if (root.name.StartsWith("HowToFishPvp") && root.name != "HowToFishPvpHud")
+                    Console.WriteLine("arena: " + root.name + " at " + root.transform.position + ", " + Count(root.transform, "Pad") + " pads, " + Count(root.transform, "Spawn") + " spawns");
+            foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>())
+            {
+                if (item.Holder != null || item is DeadPlayer) continue;
+                Rigidbody rb = item.GetComponent<Rigidbody>();
+                bool falling = rb != null && !rb.isKinematic && rb.linearVelocity.y < -0.01f;
+                Console.WriteLine("item: " + item.name + " at " + item.transform.position + (falling ? ", falling " + (-rb.linearVelocity.y).ToString("0.00") + " m/s" : ""));
+            }
+        }
+
+        private static IEnumerable<GameObject> Roots()
+        {
+            foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>())
+                if (t.parent == null) yield return t.gameObject;
+        }
+
+        private static int Count(Transform root, string name)
+        {
+            int n = 0;
+            foreach (Transform t in root.GetComponentsInChildren<Transform>())
+                if (t.name == name) n++;
+            return n;
         }
 
         internal static void Tree(string name)

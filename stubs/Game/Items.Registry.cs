@@ -9,6 +9,8 @@ public static class GameInfo
     private const int Level = 6;
     private const int Players = 7;
     private const int Boats = 8;
+    /// <summary>Loose items lie on the "Item" layer, which projectiles pass through.</summary>
+    internal const int ItemLayer = 9;
 
     private static readonly Dictionary<string, Item> _nameToSpawnable = new Dictionary<string, Item>();
     private static readonly Dictionary<byte, Item> _allItems = new Dictionary<byte, Item>();
@@ -27,6 +29,7 @@ public static class GameInfo
         LayerMask.Name(Level, "Level");
         LayerMask.Name(Players, "Player");
         LayerMask.Name(Boats, "Boat");
+        LayerMask.Name(ItemLayer, "Item");
     }
 
     /// <summary>Adds an item prefab to the spawnable tables (and to the creatures if it is one).</summary>

@@ -18,7 +18,7 @@ public static class MainMenuScene
         new GameObject("Main Camera").AddComponent<Camera>();
         new GameObject("Directional Light").AddComponent<Light>().type = LightType.Directional;
 
-        GameObject canvas = Ui("Canvas", null);
+        GameObject canvas = Ui("MenuCanvas", null);
         canvas.AddComponent<Canvas>();
         GameObject panel = Ui("NewGamePanel", canvas.transform);
         GameObject buttons = Ui("Buttons", panel.transform);
@@ -38,7 +38,11 @@ public static class MainMenuScene
         new GameObject("IslandManager").AddComponent<IslandManager>();
         new GameObject("WaterManager").AddComponent<WaterManager>();
         new GameObject("ServerSettings").AddComponent<ServerSettings>();
-        CanvasManager.Build(canvas.transform);
+        GameObject hud = Ui("GameCanvas", null);
+        hud.AddComponent<Canvas>();
+        CanvasManager.Build(hud.transform);
+        PauseManager.Build(hud.transform);
+        ItemPrefabs.Load();
     }
 
     internal static GameObject Ui(string name, Transform parent)

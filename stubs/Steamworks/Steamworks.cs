@@ -19,10 +19,15 @@ namespace Steamworks
     public static class SteamUser
     {
         internal static CSteamID Me = new CSteamID(76561190000000001UL);
+        internal static string Name = "Host";
         public static CSteamID GetSteamID() { return Me; }
 
         /// <summary>Signs this machine in as the given user (the host picks one at start).</summary>
-        public static void SignIn(ulong steamId) { Me = new CSteamID(steamId); }
+        internal static void SignIn(ulong steamId, string name)
+        {
+            Me = new CSteamID(steamId);
+            Name = name;
+        }
     }
 
     public static class SteamMatchmaking
@@ -32,22 +37,34 @@ namespace Steamworks
             internal readonly Dictionary<string, string> Data = new Dictionary<string, string>();
             internal readonly List<ulong> Members = new List<ulong>();
             internal readonly Dictionary<ulong, Dictionary<string, string>> MemberData = new Dictionary<ulong, Dictionary<string, string>>();
+            internal bool Public;
         }
 
         private static readonly Dictionary<ulong, Lobby> Lobbies = new Dictionary<ulong, Lobby>();
         private static ulong _nextLobby = 109775240000000001UL;
 
         /// <summary>A new lobby with the local user in it, returned at once.</summary>
-        public static CSteamID CreateLobby()
+        internal static CSteamID CreateLobby(bool isPublic)
         {
             var id = new CSteamID(_nextLobby++);
-            Lobbies[id.m_SteamID] = new Lobby();
+            Lobbies[id.m_SteamID] = new Lobby { Public = isPublic };
             JoinLobby(id, SteamUser.Me);
             return id;
         }
 
+        internal static bool IsPublic(CSteamID lobby)
+        {
+            return Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l) && l.Public;
+        }
+
+        /// <summary>Every key and value of the lobby's data, in the order they were first written.</summary>
+        internal static IEnumerable<KeyValuePair<string, string>> AllLobbyData(CSteamID lobby)
+        {
+            return Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l) ? l.Data : new Dictionary<string, string>();
+        }
+
         /// <summary>Puts a user in a lobby (a remote host's lobby is created on first join).</summary>
-        public static void JoinLobby(CSteamID lobby, CSteamID member)
+        internal static void JoinLobby(CSteamID lobby, CSteamID member)
         {
             if (!Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l)) Lobbies[lobby.m_SteamID] = l = new Lobby();
             if (!l.Members.Contains(member.m_SteamID)) l.Members.Add(member.m_SteamID);
@@ -89,7 +106,7 @@ namespace Steamworks
         }
 
         /// <summary>What another member's client writes, as it reaches this one.</summary>
-        public static void WriteMemberData(CSteamID lobby, CSteamID member, string key, string value)
+        internal static void WriteMemberData(CSteamID lobby, CSteamID member, string key, string value)
         {
             if (!Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l) || !l.Members.Contains(member.m_SteamID)) return;
             if (!l.MemberData.TryGetValue(member.m_SteamID, out var d)) l.MemberData[member.m_SteamID] = d = new Dictionary<string, string>();
@@ -99,6 +116,8 @@ namespace Steamworks
 
     public static class SteamFriends
     {
+        public static string GetPersonaName() { return SteamUser.Name; }
+
         /// <summary>Every user has an avatar ready; its handle is kept per user.</summary>
         public static int GetMediumFriendAvatar(CSteamID user)
         {

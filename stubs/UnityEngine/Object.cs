@@ -275,7 +275,7 @@ namespace UnityEngine
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
-            Collect(this, typeof(T), list, false, false);
+            Collect(this, typeof(T), list, false, true);
             return list.ToArray();
         }
 
@@ -515,8 +515,9 @@ namespace UnityEngine
 
         private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
-            for (Type t = from.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            for (Type t = from.GetType(); t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
             {
+                if (t == typeof(MonoBehaviour)) continue;
                 foreach (FieldInfo f in t.GetFields(All))
                 {
                     if (t == typeof(Behaviour) && f.Name != "_enabled") continue;
