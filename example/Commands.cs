@@ -158,11 +158,6 @@ namespace Example
             GameObject go = w.Length > 2 ? Show.Find(w[2]) : null;
             Interactable it = go != null ? go.GetComponent<Interactable>() : null;
             if (it == null) throw new UsageException("Nothing to use: " + (w.Length > 2 ? w[2] : "(none)"));
-            if (!go.activeInHierarchy || !it.IsInteractable)
-            {
-                Console.WriteLine(go.name + " can't be used now.");
-                return;
-            }
             if (it is BoatInteractable wheel) wheel.Hover(p);
             it.Interact(p);
             Engine.Frame();
@@ -176,7 +171,7 @@ namespace Example
             float best = float.MaxValue;
             foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>())
             {
-                if (item.Holder != null || item is DeadPlayer) continue;
+                if (item.Holder != null || item is Creature) continue;
                 float d = (item.transform.position - p.transform.position).sqrMagnitude;
                 if (d < best) { best = d; nearest = item; }
             }
@@ -205,9 +200,10 @@ namespace Example
         private static void Swing(string[] w)
         {
             Player p = PlayerNamed(w, 1, "swing PLAYER");
-            Melee blade = Held(p) != null ? Held(p).Melee : null;
-            if (blade == null) throw new UsageException(p.SteamName + " holds nothing to swing.");
-            blade.StartAttacking();
+            Item held = Held(p);
+            if (held is DeadPlayer body) body.PrimaryInput();
+            else if (held != null && held.Melee != null) held.Melee.StartAttacking();
+            else throw new UsageException(p.SteamName + " holds nothing to swing.");
             Engine.Frame();
         }
 

@@ -16,12 +16,13 @@ namespace Example
         private static int Main(string[] args)
         {
             int seed = 1;
+            bool font = Array.IndexOf(args, "--no-font") < 0;
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--seed" && !int.TryParse(args[i + 1], out seed)) seed = 1;
                 if (args[i] == "--name") SteamUser.SignIn(SteamUser.GetSteamID().m_SteamID + 1, args[i + 1]);
             }
-            Boot(seed);
+            Boot(seed, font);
 
             bool piped = Console.IsInputRedirected;
             while (true)
@@ -39,10 +40,10 @@ namespace Example
         }
 
         /// <summary>The game starts on its main menu, then the loader puts the plug-ins in.</summary>
-        internal static void Boot(int seed)
+        internal static void Boot(int seed, bool font)
         {
             UnityEngine.Random.InitState(seed);
-            MainMenuScene.Load();
+            MainMenuScene.Load(font);
             LoadPlugins();
             Engine.Frame();
         }

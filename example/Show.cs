@@ -47,9 +47,9 @@ namespace Example
             foreach (Player p in PlayerManager.Players)
             {
                 if (p == null) continue;
-                string line = "player " + p.SteamName + " at " + p.transform.position + " hp " + (p.Vitals != null ? p.Vitals.Health : 0);
+                string line = "player " + p.SteamName + " at " + p.transform.position + " hp " + (p.Vitals != null ? p.Vitals.Health : 0) + " food " + (p.Vitals != null ? p.Vitals.Fullness : 0);
                 if (p.Dying != null && p.Dying.IsDead) line += " dead";
-                if (p.Holding != null && p.Holding.HeldItem != null) line += " holding " + p.Holding.HeldItem.name;
+                if (p.Holding != null && p.Holding.HeldItem != null) line += " holding " + p.Holding.HeldItem.name + Looks(p.Holding.HeldItem);
                 if (p == Player.LocalPlayer) line += " (you)";
                 Console.WriteLine(line);
             }
@@ -60,6 +60,13 @@ namespace Example
                 Transform cam = me.DeathCam.Cam.transform;
                 Console.WriteLine("camera: death cam at " + cam.position + " looking " + cam.forward);
             }
+            if (MainMenuManager.ShowingCutscene) Console.WriteLine("cinematic: crash playing");
+            if (CanvasManager.BlackAlpha > 0f) Console.WriteLine("black screen: " + CanvasManager.BlackAlpha.ToString("0.00"));
+            if (TutorialManager.Shown.Count > 0) Console.WriteLine("tips: " + string.Join(" | ", TutorialManager.Shown));
+            TMP_Text tip = TipBox(me);
+            if (tip != null) Console.WriteLine("tip box: " + tip.text);
+            Boat boat = BoatManager.Boat;
+            if (boat != null) Console.WriteLine("boat: " + (boat.transform.position == SpawnManager.BoatSpawnPos ? "spawned at " : "at the dock, ") + boat.transform.position + (boat.gameObject.activeInHierarchy ? "" : ", hidden"));
             foreach (GameObject root in Roots())
                 if (root.name.StartsWith("HowToFishPvp") && root.name != "HowToFishPvpHud")
                     Console.WriteLine("arena: " + root.name + " at " + root.transform.position + ", " + Count(root.transform, "Pad") + " pads, " + Count(root.transform, "Spawn") + " spawns");
@@ -68,8 +75,40 @@ namespace Example
                 if (item.Holder != null || item is DeadPlayer) continue;
                 Rigidbody rb = item.GetComponent<Rigidbody>();
                 bool falling = rb != null && !rb.isKinematic && rb.linearVelocity.y < -0.01f;
-                Console.WriteLine("item: " + item.name + " at " + item.transform.position + (falling ? ", falling " + (-rb.linearVelocity.y).ToString("0.00") + " m/s" : ""));
+                Console.WriteLine("item: " + item.name + " at " + item.transform.position + (falling ? ", falling " + (-rb.linearVelocity.y).ToString("0.00") + " m/s" : "") + Looks(item));
             }
+            foreach (ExplosionManager.Blast b in ExplosionManager.Recent)
+            {
+                var hurt = new List<string>();
+                foreach (var kv in b.Hurt) hurt.Add(kv.Key.SteamName + " " + kv.Value);
+                Console.WriteLine("explosion: at " + b.Point + " radius " + b.Radius.ToString("0.0") + " by " + (b.Attacker != null ? b.Attacker.SteamName : "nobody") + ", hurt " + (hurt.Count > 0 ? string.Join(", ", hurt) : "nobody"));
+            }
+        }
+
+        /// <summary>The local player's tip box, while a tip shows in it.</summary>
+        private static TMP_Text TipBox(Player me)
+        {
+            if (me == null) return null;
+            foreach (TMP_Text t in me.GetComponentsInChildren<TMP_Text>())
+            {
+                CanvasGroup group = t.GetComponentInParent<CanvasGroup>();
+                if (t.name == "TipText" && group != null && group.alpha > 0f && !string.IsNullOrEmpty(t.text)) return t;
+            }
+            return null;
+        }
+
+        /// <summary>How an item looks and what marks it: a skin other than the first, the sight
+        /// on, the plug-in's marks, a creature's target.</summary>
+        private static string Looks(Item item)
+        {
+            string s = "";
+            if (item.SkinPreset != null && item.CurSkin > 0 && item.CurSkin < item.SkinPreset.Skins.Count) s += ", skin " + item.SkinPreset.Skins[item.CurSkin].Name;
+            Sight sight = item.Weapon != null && item.Weapon.Attachments != null ? item.Weapon.Attachments.CurSight : null;
+            if (sight != null) s += ", sight " + sight.name;
+            foreach (Component c in item.GetComponents<Component>())
+                if (c.GetType().Name.StartsWith("Pvp") && c.GetType().Name.EndsWith("Mark")) s += ", " + c.GetType().Name;
+            if (item is Pufferfish fish) s += ", target " + (fish.Target != null ? fish.Target.SteamName : "none");
+            return s;
         }
 
         private static IEnumerable<GameObject> Roots()
@@ -95,6 +134,7 @@ namespace Example
                 return;
             }
             var sb = new StringBuilder();
+            if (go.transform.parent == null) sb.Append("in scene ").Append(go.scene.name).Append('\n');
             Describe(go.transform, 0, sb);
             Console.Write(sb.ToString());
         }
@@ -109,6 +149,10 @@ namespace Example
             if (parts.Count > 0) sb.Append(" (").Append(string.Join(", ", parts)).Append(')');
             TMP_Text text = t.GetComponent<TMP_Text>();
             if (text != null) sb.Append(" \"").Append(text.text).Append('"');
+            Canvas canvas = t.GetComponent<Canvas>();
+            if (canvas != null) sb.Append(" sorting order ").Append(canvas.sortingOrder);
+            RawImage image = t.GetComponent<RawImage>();
+            if (image != null && image.texture != null) sb.Append(" texture ").Append(image.texture.width).Append('x').Append(image.texture.height);
             sb.Append(" at ").Append(t.position).Append('\n');
             foreach (Transform child in t) Describe(child, depth + 1, sb);
         }

@@ -8,11 +8,11 @@ namespace Tests
 {
     internal static class Host
     {
-        internal static string Run(string script, int seed = 1)
+        internal static string Run(string script, int seed = 1, string options = "")
         {
             string dll = Path.Combine(AppContext.BaseDirectory, "Example.dll");
             string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
-            var psi = new ProcessStartInfo(dotnet, "\"" + dll + "\" --seed " + seed)
+            var psi = new ProcessStartInfo(dotnet, "\"" + dll + "\" --seed " + seed + " " + options)
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,

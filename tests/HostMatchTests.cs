@@ -41,7 +41,7 @@ namespace Tests
             string shown = Host.Run(TwoPlayers + "; pickup Host; key F8; run 2.6; show; move Bob 0 1; run 1; show; move Bob 0 0; run 3; move Bob 0 1; run 1; show");
             string[] shows = shown.Split("> show");
             Assert.Contains("phase Countdown, round 1/20, length 90s, countdown 3", shows[1]);
-            Assert.Contains("player Host at (596.60, 2.00, 5.00) hp 100 (you)", shows[1]);
+            Assert.Contains("player Host at (596.60, 2.00, 5.00) hp 100 food 100 (you)", shows[1]);
             Assert.Contains("player Bob at (603.40, 2.00, 5.00) hp 100", shows[2]);
             Assert.Contains("phase Countdown, round 1/20, length 90s, countdown 2", shows[2]);
             Assert.Contains("phase Fighting", shows[3]);
@@ -53,10 +53,10 @@ namespace Tests
         [Fact]
         public void TheLastOneAliveWinsTheRoundAndTheDeadComeBack()
         {
-            string shown = Host.Run(TwoPlayers + "; key F8; run 8; hit Host Bob 150; show; run 1; show");
+            string shown = Host.Run(TwoPlayers + "; key F8; run 9; hit Host Bob 150; show; run 1; show");
             string[] shows = shown.Split("> show");
             Assert.Contains("player Bob at", shows[1]);
-            Assert.Contains("hp 0 dead", shows[1]);
+            Assert.Contains("hp 0 food 100 dead", shows[1]);
             Assert.Contains("Host wins round 1", shown);
             Assert.Contains("htf_sc=Host=1;Bob=0", shows[2]);
             Assert.Contains("chat: Host: [PVP] Host wins round 1", shows[2]);
@@ -67,7 +67,7 @@ namespace Tests
         [Fact]
         public void F9OrTheTimeCapEndsARoundForTheHealthiest()
         {
-            string shown = Host.Run(TwoPlayers + "; key F8; run 8; hit Bob Host 30; key F9; run 1; show; run 160; show");
+            string shown = Host.Run(TwoPlayers + "; key F8; run 9; hit Bob Host 30; key F9; run 1; show; run 160; show");
             Assert.Contains("Bob wins round 1", shown);
             Assert.Contains("Round 2 — no winner", shown);
         }

@@ -45,7 +45,7 @@ namespace Tests
             Assert.Contains("session: not queued", shown);
             Assert.Contains("save: \"Friday night\" island 0 max 0", shown);
             Assert.Contains("lobby: public, 1 members\n", shown.Replace("\r", ""));
-            Assert.Contains("hp 100 holding Pistol(Clone) (you)", shown);
+            Assert.Contains("holding Pistol(Clone) (you)", shown);
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace Tests
             TextWriter console = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
-            try { Example.Program.Boot(1); }
+            try { Example.Program.Boot(1, true); }
             finally { Console.SetOut(console); }
             Assert.Contains("PVP Mode loaded. PVP MODE sits next to Create on New Game.", log.ToString());
             Assert.DoesNotContain("Failed to patch", log.ToString());

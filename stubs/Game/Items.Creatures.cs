@@ -37,6 +37,9 @@ public class Pufferfish : Creature
 
     private Player _target;
     private int _damage = 10;
+
+    /// <summary>The player it flies at, or null.</summary>
+    internal Player Target => _target;
     private float _nextPrick;
 
     /// <summary>On the server, steers the body at the living target and pricks it on contact,

@@ -239,6 +239,9 @@ public class Attachments : MonoBehaviour
     /// <summary>The damage the current bullet upgrade adds.</summary>
     internal int BulletBonus => _bulletUpgrades.Length > 0 ? _bulletUpgrades[_bulletLevel].ExtraDamage : 0;
 
+    /// <summary>The sight that is on, or null.</summary>
+    internal Sight CurSight => _syncedSight.Value < _sights.Count ? _sights[_syncedSight.Value] : null;
+
     /// <summary>The prefab's set: magazine sizes, the sights, barrels, laser, extended magazine and
     /// bullet upgrades it can take.</summary>
     internal void Configure(int ammoPerMag, int extendedAmmoPerMag, List<Sight> sights, List<Attachment> barrels,

@@ -216,9 +216,11 @@ public sealed class PlayerDying : MonoBehaviour
         Player.ToggleLocalPlayer(true);
     }
 
+    /// <summary>The dead local player gives up with R.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        if (IsDead && _player != null && _player == Player.LocalPlayer && Input.GetKeyDown(KeyCode.R)) LocalRespawn();
     }
 }
 

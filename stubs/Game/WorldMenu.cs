@@ -93,8 +93,11 @@ public static class MainMenuManager
         CanvasManager.ToggleBlackscreen(true, false, 0f);
     }
 
+    /// <summary>Ends a running crash cutscene at once: the player is back in view.</summary>
     public static void InstantCrash()
     {
+        if (!_isShowingCutscene) return;
+        _isShowingCutscene = false;
         Player.ToggleLocalPlayer(true);
     }
 
@@ -104,8 +107,6 @@ public static class MainMenuManager
         _isShowingCutscene = false;
         Player.ToggleLocalPlayer(true);
         CanvasManager.ToggleBlackscreen(false, false, 0.5f);
-        var tutorial = Object.FindObjectOfType<TutorialManager>();
-        if (tutorial == null) new GameObject("TutorialManager").AddComponent<TutorialManager>();
     }
 }
 
@@ -161,10 +162,12 @@ public sealed class TutorialManager : MonoBehaviour
         AddTutorial("Cast your rod with the left mouse button");
     }
 
+    /// <summary>The tip is noted and shows in the local player's tip box.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddTutorial(string tip)
     {
         Shown.Add(tip);
+        if (PlayerTutorial.Instance != null) PlayerTutorial.Instance.AddTutorial(tip);
     }
 }
 

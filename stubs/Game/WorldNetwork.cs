@@ -58,6 +58,7 @@ public sealed class Server : NetworkBehaviour
         MainMenuManager.CrashAnimation();
         yield return new WaitForSeconds(2f);
         MainMenuManager.HideBoat();
+        if (Object.FindObjectOfType<TutorialManager>() == null) new GameObject("TutorialManager").AddComponent<TutorialManager>();
         BoatManager.TrySpawnBoat();
     }
 

@@ -10,10 +10,16 @@ using UnityEngine.UI;
 public static class MainMenuScene
 {
     /// <summary>The one font the game ships; every text of the menu uses it.</summary>
-    private static readonly TMP_FontAsset Font = new TMP_FontAsset { name = "GameFont" };
+    private static TMP_FontAsset Font;
 
-    public static void Load()
+    /// <summary>Loads the main scene; without its font (a failed font load) texts have none.</summary>
+    public static void Load(bool withFont)
     {
+        if (withFont)
+        {
+            Font = new TMP_FontAsset { name = "GameFont" };
+            Resources.Add("Fonts/GameFont", Font);
+        }
         SceneManager.Load("MainMenu", 0);
         new GameObject("Main Camera").AddComponent<Camera>();
         new GameObject("Directional Light").AddComponent<Light>().type = LightType.Directional;

@@ -296,7 +296,7 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    public enum KeyCode { None = 0, Escape = 27, F7 = 288, F8 = 289, F9 = 290 }
+    public enum KeyCode { None = 0, Escape = 27, R = 114, F7 = 288, F8 = 289, F9 = 290 }
 
     /// <summary>Keys and mouse buttons are set by the host: a press counts as down for the next frame.</summary>
     public static class Input
