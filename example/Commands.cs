@@ -39,6 +39,7 @@ namespace Example
                     case "move": Move(w); break;
                     case "show": Show.Print(); break;
                     case "tree": Show.Tree(rest); break;
+                    case "look": Show.Look(rest); break;
                     default: Console.WriteLine("Unknown command: " + w[0]); break;
                 }
             }

@@ -34,15 +34,25 @@ namespace Example
             if (GUI.Drawn.Count > 0) Console.WriteLine("gui: " + string.Join(" | ", GUI.Drawn).Replace("\n", " "));
             int from = Math.Max(0, ChatManager.Feed.Count - 6);
             for (int i = from; i < ChatManager.Feed.Count; i++) Console.WriteLine("chat: " + ChatManager.Feed[i]);
+            PrintSent();
             SaveManager.ServerSaveObject save = SaveManager.CurServerSave;
             if (save != null) Console.WriteLine("save: \"" + save.Name + "\" island " + save.SpawnedIsland + " max " + save.MaxIsland);
             if (Island.CurIsland != null) Console.WriteLine("island: " + Island.CurIsland.name + " (scene build index " + Island.CurIsland.gameObject.scene.buildIndex + ")");
+            GameObject sea = Find("MainWater");
+            if (sea != null)
+            {
+                var tiles = new List<string>();
+                foreach (Transform tile in sea.transform)
+                    if (!tiles.Contains(tile.position.y.ToString("0.00"))) tiles.Add(tile.position.y.ToString("0.00"));
+                Console.WriteLine("water: level " + WaterManager.WaterHeight.ToString("0.00") + ", main water at " + sea.transform.position.y.ToString("0.00") + ", tiles at " + string.Join(", ", tiles));
+            }
             CSteamID lobby = SteamManager.CurrentLobbyID;
             if (lobby.m_SteamID != 0)
             {
                 var data = new List<string>();
                 foreach (var kv in SteamMatchmaking.AllLobbyData(lobby)) data.Add(kv.Key + "=" + kv.Value);
                 Console.WriteLine("lobby: " + (SteamMatchmaking.IsPublic(lobby) ? "public" : "private") + ", " + SteamMatchmaking.GetNumLobbyMembers(lobby) + " members" + (data.Count > 0 ? ", " + string.Join(", ", data) : ""));
+                PrintMemberData(lobby);
             }
             foreach (Player p in PlayerManager.Players)
             {
@@ -50,6 +60,7 @@ namespace Example
                 string line = "player " + p.SteamName + " at " + p.transform.position + " hp " + (p.Vitals != null ? p.Vitals.Health : 0) + " food " + (p.Vitals != null ? p.Vitals.Fullness : 0);
                 if (p.Dying != null && p.Dying.IsDead) line += " dead";
                 if (p.Holding != null && p.Holding.HeldItem != null) line += " holding " + p.Holding.HeldItem.name + Looks(p.Holding.HeldItem);
+                line += Hidden(p) + Reach(p);
                 if (p == Player.LocalPlayer) line += " (you)";
                 Console.WriteLine(line);
             }
@@ -68,7 +79,8 @@ namespace Example
             Boat boat = BoatManager.Boat;
             if (boat != null) Console.WriteLine("boat: " + (boat.transform.position == SpawnManager.BoatSpawnPos ? "spawned at " : "at the dock, ") + boat.transform.position + (boat.gameObject.activeInHierarchy ? "" : ", hidden"));
             foreach (GameObject root in Roots())
-                if (root.name.StartsWith("HowToFishPvp") && root.name != "HowToFishPvpHud")
+                if (root.name == "HowToFishPvpRope") PrintRope(root);
+                else if (root.name.StartsWith("HowToFishPvp") && root.name != "HowToFishPvpHud")
                     Console.WriteLine("arena: " + root.name + " at " + root.transform.position + ", " + Count(root.transform, "Pad") + " pads, " + Count(root.transform, "Spawn") + " spawns");
             foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>())
             {
@@ -97,6 +109,73 @@ namespace Example
             return null;
         }
 
+        private static int _sentShown;
+
+        /// <summary>The chat lines this peer sent since the last show, each once with its count.</summary>
+        private static void PrintSent()
+        {
+            var counts = new Dictionary<string, int>();
+            var order = new List<string>();
+            for (; _sentShown < OnlineChatManager.Sent.Count; _sentShown++)
+            {
+                string m = OnlineChatManager.Sent[_sentShown];
+                if (!counts.ContainsKey(m)) order.Add(m);
+                counts[m] = counts.TryGetValue(m, out int n) ? n + 1 : 1;
+            }
+            foreach (string m in order) Console.WriteLine("sent: " + m + (counts[m] > 1 ? " (x" + counts[m] + ")" : ""));
+        }
+
+        /// <summary>What each lobby member has written in its member data.</summary>
+        private static void PrintMemberData(CSteamID lobby)
+        {
+            for (int i = 0; i < SteamMatchmaking.GetNumLobbyMembers(lobby); i++)
+            {
+                CSteamID m = SteamMatchmaking.GetLobbyMemberByIndex(lobby, i);
+                var data = new List<string>();
+                foreach (var kv in SteamMatchmaking.AllMemberData(lobby, m))
+                    if (!string.IsNullOrEmpty(kv.Value)) data.Add(kv.Key + "=" + kv.Value);
+                if (data.Count == 0) continue;
+                string name = m.m_SteamID.ToString();
+                foreach (Player p in PlayerManager.Players)
+                    if (p != null && p.SteamID == m.m_SteamID) name = p.SteamName;
+                Console.WriteLine("member " + name + ": " + string.Join(", ", data));
+            }
+        }
+
+        /// <summary>The player's renderers switched off and a hidden name tag, as this peer sees them.</summary>
+        private static string Hidden(Player p)
+        {
+            int off = 0, all = 0;
+            foreach (Renderer r in p.GetComponentsInChildren<Renderer>(true))
+            {
+                all++;
+                if (!r.enabled) off++;
+            }
+            Transform tag = p.Other != null ? p.Other.transform.Find("NameTag") : null;
+            bool tagOff = tag != null && !tag.gameObject.activeSelf;
+            if (off == 0 && !tagOff) return "";
+            return ", hidden " + off + "/" + all + " renderers" + (tagOff ? " and name tag" : "");
+        }
+
+        /// <summary>Where the hands are when something holds them away from their rest.</summary>
+        private static string Reach(Player p)
+        {
+            PlayerHands h = p.Hands;
+            if (h == null || h.HandBoneRight == null || h.HandBoneLeft == null) return "";
+            if ((h.HandBoneRight.localPosition - PlayerHands.RestRight).sqrMagnitude < 1E-4f && (h.HandBoneLeft.localPosition - PlayerHands.RestLeft).sqrMagnitude < 1E-4f) return "";
+            return ", hands at " + h.HandBoneRight.position + " " + h.HandBoneLeft.position;
+        }
+
+        /// <summary>A rope strand: its two ends, its drawn points and its lowest point.</summary>
+        private static void PrintRope(GameObject rope)
+        {
+            LineRenderer line = rope.GetComponent<LineRenderer>();
+            if (line == null || line.positionCount == 0) return;
+            float low = float.MaxValue;
+            for (int i = 0; i < line.positionCount; i++) low = Math.Min(low, line.GetPosition(i).y);
+            Console.WriteLine("rope: " + line.GetPosition(0) + " to " + line.GetPosition(line.positionCount - 1) + ", " + line.positionCount + " points" + (line.enabled ? "" : " (hidden)") + ", lowest y " + low.ToString("0.00"));
+        }
+
         /// <summary>How an item looks and what marks it: a skin other than the first, the sight
         /// on, the plug-in's marks, a creature's target.</summary>
         private static string Looks(Item item)
@@ -123,6 +202,46 @@ namespace Example
             foreach (Transform t in root.GetComponentsInChildren<Transform>())
                 if (t.name == name) n++;
             return n;
+        }
+
+        /// <summary>What an object and its children are made of, one line each: renderer (on/off,
+        /// materials with colour and albedo, mesh and vertex colour, world size), collider (on/off,
+        /// physics material) and body (kinematic, or its speed and fall).</summary>
+        internal static void Look(string name)
+        {
+            GameObject go = Find(name);
+            if (go == null)
+            {
+                Console.WriteLine("No object: " + name);
+                return;
+            }
+            string above = go.transform.parent != null ? Path(go.transform.parent) + "/" : "";
+            foreach (Transform t in go.GetComponentsInChildren<Transform>(true))
+            {
+                var parts = new List<string>();
+                Renderer r = t.GetComponent<Renderer>();
+                if (r != null)
+                {
+                    var mats = new List<string>();
+                    foreach (Material m in r.sharedMaterials)
+                        mats.Add(m == null ? "none" : m.name + " " + m.color + (m.mainTexture != null ? " " + m.mainTexture.name : ""));
+                    MeshFilter mf = t.GetComponent<MeshFilter>();
+                    Mesh mesh = mf != null ? mf.sharedMesh : null;
+                    string verts = mesh != null && mesh.colors32.Length > 0 && mesh.colors32[0].a > 0 ? " verts " + (Color)mesh.colors32[0] : "";
+                    parts.Add("renderer " + (r.enabled ? "on" : "off") + " [" + string.Join(", ", mats) + "]" + (mesh != null ? " mesh " + mesh.name + verts : "") + " size " + r.bounds.size);
+                }
+                Collider c = t.GetComponent<Collider>();
+                if (c != null) parts.Add("collider " + (c.enabled ? "on" : "off") + (c.sharedMaterial != null ? " " + c.sharedMaterial.name : ""));
+                Rigidbody rb = t.GetComponent<Rigidbody>();
+                if (rb != null)
+                {
+                    Vector3 v = rb.linearVelocity;
+                    parts.Add(rb.isKinematic ? "body kinematic" : "body free, speed " + new Vector3(v.x, 0f, v.z).magnitude.ToString("0.00") + " m/s"
+                        + (v.y < -0.01f ? ", falling " + (-v.y).ToString("0.00") + " m/s" : "") + ", yaw " + t.eulerAngles.y.ToString("0"));
+                }
+                if (parts.Count > 0 && !t.gameObject.activeInHierarchy) parts.Insert(0, "inactive");
+                if (parts.Count > 0) Console.WriteLine(Path(t).Substring(above.Length) + ": " + string.Join("; ", parts));
+            }
         }
 
         internal static void Tree(string name)

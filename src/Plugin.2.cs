@@ -58,8 +58,8 @@ namespace HowToFishPvp
             else
             {
                 // The sine is remapped from -1..1 to 0..1, so the pad eases back and forth between
-                // A and B once per Period.
-                float t = 0.5f + 0.5f * Mathf.Sin(Time.time / Mathf.Max(0.2f, Period) * Mathf.PI * 2f + Phase);
+                // A and B once per Period. Phase is in seconds here (MoveBox), so it shifts the time.
+                float t = 0.5f + 0.5f * Mathf.Sin((Time.time + Phase) / Mathf.Max(0.2f, Period) * Mathf.PI * 2f);
                 lp = Vector3.Lerp(LocalA, LocalB, t);
             }
             // The path is computed in the parent's local space, so moving or rotating the parent

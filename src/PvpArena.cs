@@ -1614,14 +1614,8 @@ namespace HowToFishPvp
             scale = onX
                 ? new Vector3(step / along, size.y / msz.y, spanCross / across)
                 : new Vector3(spanCross / across, size.y / msz.y, step / along);
-            // After a 90-degree turn the mesh's local X lies along world Z, so the stretch for
-            // length and width swaps axes.
-            if (turn != 0f)
-            {
-                scale = onX
-                    ? new Vector3(spanCross / across, size.y / msz.y, step / along)
-                    : new Vector3(step / along, size.y / msz.y, spanCross / across);
-            }
+            // The scale is in the mesh's own axes, which turn with the plank, so the long axis
+            // takes the step and the short one the run's width whether the plank is turned or not.
 
             for (int i = 0; i < count; i++)
             {

@@ -76,7 +76,7 @@ namespace HowToFishPvp
             PvpFlood.Tick();
             PvpWinnerCam.Tick();
 
-            if (!IsHost() && PvpSession.MatchRunning)
+            if (!IsHost())
             {
                 SyncBalancePads();
                 if (PvpArena.Built == ArenaMap.IceIsland)

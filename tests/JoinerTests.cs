@@ -33,7 +33,7 @@ namespace Tests
             Assert.Equal(logged, Regex.Matches(shows[0] + shows[1] + shows[2], "Joiner PVP from Steam lobby data").Count);
             Assert.Contains("session: queued", shows[1]);
             Assert.Contains("island: Island1", shows[1]);
-            Assert.Contains("player Joe at (301.15, 2.00, 5.96) hp 100 food 100 (you)", shows[1]);
+            Assert.Contains("player Joe at (301.15, 2.00, 5.96) hp 100", shows[1]);
             Assert.Contains("boat: at the dock, (300.00, 0.50, 36.00)", shows[2]);
             foreach (string shown in new[] { shows[1], shows[2] })
             {
@@ -143,17 +143,19 @@ namespace Tests
         public void TheArenaIsRebuiltFromTheSeedAndRound()
         {
             string[] shows = Joiner("lobby htf_pvp 1; run 1; " + State("1,2,2,3,0,SEED,0,0,20,90") + "; run 0.5; show; "
-                + State("1,2,3,3,0,SEED,0,0,20,90") + "; run 0.5; show; " + State("1,2,8,3,0,SEED,0,0,20,90") + "; run 3; show; "
+                + State("1,2,3,3,0,SEED,0,0,20,90") + "; run 0.5; show; " + State("0,1,0,-1,0,SEED,0,0,20,90") + "; run 0.5; show; "
+                + State("1,2,8,3,0,SEED,0,0,20,90") + "; run 3; show; "
                 + State("1,1,0,-1,0,SEED,0,0,20,90") + "; chat Hosty: [PVP] newmatch; run 1; show");
             Assert.Single(Regex.Matches(string.Concat(shows), Regex.Escape(Plan)));
             Assert.Contains("Arena OceanBridge at (300.00, 0.00, 85.00)", shows[0]);
             Assert.Contains("arena: HowToFishPvpArena at (300.00, 0.00, 85.00), 0 pads, 4 spawns", shows[1]);
             Assert.Contains("arena: HowToFishPvpArena at (300.00, 26.00, 85.00), 13 pads, 4 spawns", shows[2]);
             Assert.Single(Regex.Matches(shows[2], "HowToFishPvpArena"));
-            Assert.Contains("Snow Island on island=1", shows[2]);
-            Assert.DoesNotContain("HowToFishPvpArena", shows[3]);
-            Assert.Contains("arena: HowToFishPvpSnow", shows[3]);
-            Assert.DoesNotContain("arena:", shows[4]);
+            Assert.DoesNotContain("arena:", shows[3]);
+            Assert.Contains("Snow Island on island=1", shows[3]);
+            Assert.DoesNotContain("HowToFishPvpArena", shows[4]);
+            Assert.Contains("arena: HowToFishPvpSnow", shows[4]);
+            Assert.DoesNotContain("arena:", shows[5]);
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's islands: IslandManager loads an island as a plain scene (ground, spawn
-// point, shops, NPCs, casino, boat, radio, plants and decorations), Island marks the current one,
+// point, shops, NPCs, casino, boat, jetty, radio, plants and decorations), Island marks the current one,
 // WaterManager keeps the sea level and its tiles, SpawnManager the spawn point, and the lava pieces
 // the arenas look for.
 using System.Collections.Generic;
@@ -112,10 +112,28 @@ public sealed class Island : MonoBehaviour
         {
             GameObject plant = Block(deco.transform, "Plant" + i, new Vector3(-20f + i * 6f, 3f, -20f), new Vector3(1f, 2f, 1f), "Leaves");
             Destroy(plant.GetComponent<BoxCollider>());
+            plant.GetComponent<MeshRenderer>().sharedMaterial.SetColor("_BaseColor", new Color(0.25f, 0.6f, 0.3f));
             Mesh mesh = plant.GetComponent<MeshFilter>().sharedMesh;
             var green = new Color32[mesh.vertexCount];
             for (int v = 0; v < green.Length; v++) green[v] = new Color32(40, 160, 60, 255);
             mesh.colors32 = green;
+        }
+
+        // A jetty by the boat: one solid deck, planks laid across it (a plank mesh lies along x).
+        GameObject jetty = new GameObject("Jetty");
+        jetty.layer = ground.layer;
+        jetty.transform.SetParent(root, false);
+        jetty.transform.localPosition = new Vector3(-6f, 1.9f, 31.6f);
+        jetty.AddComponent<BoxCollider>().size = new Vector3(2f, 0.2f, 3.2f);
+        var plank = new Mesh { name = "Plank", bounds = new Bounds(Vector3.zero, new Vector3(2f, 0.1f, 0.3f)) };
+        Material wood = Surface("Wood");
+        for (int i = 0; i < 10; i++)
+        {
+            var board = new GameObject("Plank" + i);
+            board.transform.SetParent(jetty.transform, false);
+            board.transform.localPosition = new Vector3(0f, 0.05f, -1.44f + i * 0.32f);
+            board.AddComponent<MeshFilter>().sharedMesh = plank;
+            board.AddComponent<MeshRenderer>().sharedMaterial = wood;
         }
     }
 
@@ -133,10 +151,16 @@ public sealed class Island : MonoBehaviour
         go.transform.SetParent(parent, false);
         go.transform.localPosition = local;
         go.transform.localScale = size;
-        var mat = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = material };
-        mat.SetTexture("_BaseMap", new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = material + "Albedo" });
-        go.GetComponent<MeshRenderer>().sharedMaterial = mat;
+        go.GetComponent<MeshRenderer>().sharedMaterial = Surface(material);
         return go;
+    }
+
+    /// <summary>A lit material with an albedo texture of a usual size.</summary>
+    private static Material Surface(string material)
+    {
+        var mat = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = material };
+        mat.SetTexture("_BaseMap", new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = material + "Albedo" });
+        return mat;
     }
 }
 

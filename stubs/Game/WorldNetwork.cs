@@ -241,10 +241,14 @@ public sealed class OnlineChatManager : MonoBehaviour
         Instance = this;
     }
 
+    /// <summary>The lines this peer sent, oldest first.</summary>
+    internal static readonly List<string> Sent = new List<string>();
+
     /// <summary>The line goes to the lobby chat; every member, this one included, receives it.</summary>
     public void SendChatMessage(ulong lobby, string message)
     {
         if (lobby == 0) return;
+        Sent.Add(message);
         ChatManager.ChatMessage(SteamFriends.GetPersonaName() + ": " + message);
     }
 }

@@ -99,6 +99,12 @@ namespace Steamworks
             return d.TryGetValue(key, out string v) ? v : "";
         }
 
+        /// <summary>Every key and value a member has written, in the order first written.</summary>
+        internal static IEnumerable<KeyValuePair<string, string>> AllMemberData(CSteamID lobby, CSteamID member)
+        {
+            return Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l) && l.MemberData.TryGetValue(member.m_SteamID, out var d) ? d : new Dictionary<string, string>();
+        }
+
         /// <summary>Writes the local user's own data in the lobby.</summary>
         public static void SetLobbyMemberData(CSteamID lobby, string key, string value)
         {
