@@ -46,6 +46,7 @@ namespace Example
                     if (!tiles.Contains(tile.position.y.ToString("0.00"))) tiles.Add(tile.position.y.ToString("0.00"));
                 Console.WriteLine("water: level " + WaterManager.WaterHeight.ToString("0.00") + ", main water at " + sea.transform.position.y.ToString("0.00") + ", tiles at " + string.Join(", ", tiles));
             }
+            if (PvpSession.Phase == PvpPhase.Fighting) Console.WriteLine("fight: " + (Time.time - PvpSession.FightStartedAt).ToString("0.00") + " s");
             CSteamID lobby = SteamManager.CurrentLobbyID;
             if (lobby.m_SteamID != 0)
             {
@@ -224,7 +225,7 @@ namespace Example
                 {
                     var mats = new List<string>();
                     foreach (Material m in r.sharedMaterials)
-                        mats.Add(m == null ? "none" : m.name + " " + m.color + (m.mainTexture != null ? " " + m.mainTexture.name : ""));
+                        mats.Add(m == null ? "none" : m.name + " " + m.color + (m.mainTexture != null ? " " + (m.mainTexture.name != "" ? m.mainTexture.name : "texture") : ""));
                     MeshFilter mf = t.GetComponent<MeshFilter>();
                     Mesh mesh = mf != null ? mf.sharedMesh : null;
                     string verts = mesh != null && mesh.colors32.Length > 0 && mesh.colors32[0].a > 0 ? " verts " + (Color)mesh.colors32[0] : "";

@@ -27,5 +27,13 @@ namespace Tests
                 return output;
             }
         }
+
+        /// <summary>The first printed line that starts so, or "" when none does.</summary>
+        internal static string Line(string output, string start)
+        {
+            foreach (string line in output.Split('\n'))
+                if (line.StartsWith(start)) return line.TrimEnd('\r');
+            return "";
+        }
     }
 }

@@ -74,7 +74,7 @@ namespace Tests
             string shown = Host.Run(ThreePlayers + "; run 30; show; key F8; run 8.2; hit Bob Host 150; key R; pickup Bob; swing Bob; run 1; show");
             string[] shows = shown.Split("> show");
             Assert.Contains("hp 100 food 100 (you)", shows[1]);
-            Assert.Contains("hp 0 food 100 dead (you)", shows[2]);
+            Assert.Contains("hp 0 food 100 dead", Host.Line(shows[2], "player Host"));
             Assert.Contains("holding DeadPlayer Host", shows[2]);
             Assert.Contains("camera: death cam at", shows[2]);
             Assert.DoesNotContain("screen: you died", shows[2]);
@@ -86,7 +86,7 @@ namespace Tests
             string shown = Host.Run("type ServerNameInput Plain; click CreateServerButton; join Bob 76561190000000002; run 60; show; run 65; show; key R; pickup Host; swing Host; run 1; show");
             string[] shows = shown.Split("> show");
             Assert.Contains("player Host at (1.15, 2.00, 5.96) hp 100 food 40 (you)", shows[1]);
-            Assert.Contains("hp 0 food 0 dead (you)", shows[2]);
+            Assert.Contains("hp 0 food 0 dead", Host.Line(shows[2], "player Host"));
             Assert.Contains("screen: you died", shows[2]);
             Assert.Contains("player Host at (0.00, 2.00, 5.00) hp 100", shows[3]);
             Assert.DoesNotContain("dead", shows[3]);

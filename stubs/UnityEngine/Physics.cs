@@ -307,7 +307,9 @@ namespace UnityEngine
             Contacts(bodies);
         }
 
-        /// <summary>A falling body stops on the first solid collider beneath its own colliders.</summary>
+        /// <summary>A falling body stops on the first solid collider beneath its own colliders. The ray
+        /// starts a little inside the body, so a body that has sunk slightly into a surface (crossing
+        /// a narrow gap) stays on it rather than dropping through.</summary>
         private static bool Rest(Rigidbody rb, float fall, out float drop)
         {
             drop = fall;
@@ -317,11 +319,12 @@ namespace UnityEngine
             {
                 if (!c.Live || c.isTrigger) continue;
                 Bounds b = c.bounds;
-                Vector3 from = new Vector3(b.center.x, b.min.y + 0.01f, b.center.z);
-                foreach (RaycastHit h in RaycastAll(from, Vector3.down, fall + 0.01f, DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                float skin = Mathf.Clamp(b.extents.y, 0.01f, 0.25f);
+                Vector3 from = new Vector3(b.center.x, b.min.y + skin, b.center.z);
+                foreach (RaycastHit h in RaycastAll(from, Vector3.down, fall + skin, DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 {
                     if (h.collider.transform.IsChildOf(rb.transform)) continue;
-                    float d = Mathf.Max(0f, h.distance - 0.01f);
+                    float d = Mathf.Max(0f, h.distance - skin);
                     if (d < drop) { drop = d; hit = true; }
                 }
             }
