@@ -33,6 +33,7 @@ namespace Example
                     case "hit": Hit(w); break;
                     case "interact": Interact(w); break;
                     case "pickup": PickUp(w); break;
+                    case "drop": Drop(w); break;
                     case "aim": Aim(w); break;
                     case "shoot": Shoot(w); break;
                     case "swing": Swing(w); break;
@@ -124,7 +125,7 @@ namespace Example
         {
             if (w.Length < 2) throw new UsageException("Usage: lobby KEY VALUE");
             if (SteamManager.CurrentLobbyID.m_SteamID == 0) throw new UsageException("Not in a lobby.");
-            SteamMatchmaking.SetLobbyData(SteamManager.CurrentLobbyID, w[1], rest.Substring(w[1].Length).Trim());
+            SteamMatchmaking.WriteLobbyData(SteamManager.CurrentLobbyID, w[1], rest.Substring(w[1].Length).Trim());
             Engine.Frame();
         }
 
@@ -178,6 +179,13 @@ namespace Example
             }
             if (nearest == null) throw new UsageException("Nothing lies near " + p.SteamName + " to pick up.");
             p.Inventory.PickUp(nearest);
+            Engine.Frame();
+        }
+
+        private static void Drop(string[] w)
+        {
+            Player p = PlayerNamed(w, 1, "drop PLAYER");
+            if (!p.Inventory.DropHeld()) throw new UsageException(p.SteamName + " holds nothing to drop.");
             Engine.Frame();
         }
 

@@ -61,7 +61,7 @@ namespace Example
                 string line = "player " + p.SteamName + " at " + p.transform.position + " hp " + (p.Vitals != null ? p.Vitals.Health : 0) + " food " + (p.Vitals != null ? p.Vitals.Fullness : 0);
                 if (p.Dying != null && p.Dying.IsDead) line += " dead";
                 if (p.Holding != null && p.Holding.HeldItem != null) line += " holding " + p.Holding.HeldItem.name + Looks(p.Holding.HeldItem);
-                line += Hidden(p) + Reach(p);
+                line += Hidden(p) + Reach(p) + Feet(p);
                 if (p == Player.LocalPlayer) line += " (you)";
                 Console.WriteLine(line);
             }
@@ -165,6 +165,17 @@ namespace Example
             if (h == null || h.HandBoneRight == null || h.HandBoneLeft == null) return "";
             if ((h.HandBoneRight.localPosition - PlayerHands.RestRight).sqrMagnitude < 1E-4f && (h.HandBoneLeft.localPosition - PlayerHands.RestLeft).sqrMagnitude < 1E-4f) return "";
             return ", hands at " + h.HandBoneRight.position + " " + h.HandBoneLeft.position;
+        }
+
+        /// <summary>Where the feet are when they hang well above the ground the player stands on.</summary>
+        private static string Feet(Player p)
+        {
+            Transform right = p.Body != null ? p.Body.transform.Find("FootTargetR") : null;
+            Transform left = p.Body != null ? p.Body.transform.Find("FootTargetL") : null;
+            if (right == null || left == null) return "";
+            float y = p.transform.position.y + 0.3f;
+            if (right.position.y < y && left.position.y < y) return "";
+            return ", feet dangling at " + right.position + " " + left.position;
         }
 
         /// <summary>A rope strand: its two ends, its drawn points and its lowest point.</summary>

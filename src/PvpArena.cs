@@ -270,7 +270,7 @@ namespace HowToFishPvp
 
             // Forces the docks map, if it was rolled, into round 2 by swapping with whatever was
             // there. The cooldown pass that follows can still move it.
-            for (int bi = 1; bi < count; bi++)
+            for (int bi = 0; bi < count && count > 1; bi++)
             {
                 if (_plan[bi] != ArenaMap.OceanBridge)
                 {

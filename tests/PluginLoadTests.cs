@@ -36,6 +36,7 @@ namespace Tests
             var applied = new HashSet<MethodInfo>();
             foreach (MethodBase original in Harmony.GetAllPatchedMethods())
             {
+                Assert.True((original.MethodImplementationFlags & MethodImplAttributes.NoInlining) != 0, original.DeclaringType.Name + "." + original.Name + " may be inlined past its patches");
                 Patches info = Harmony.GetPatchInfo(original);
                 foreach (Patch p in info.Prefixes.Concat(info.Postfixes))
                     if (p.owner == Plugin.PluginGuid) applied.Add(p.PatchMethod);

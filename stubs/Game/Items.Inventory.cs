@@ -48,6 +48,17 @@ public sealed class Inventory : MonoBehaviour
         foreach (Item item in _items.ToArray()) Drop(item, position + Vector3.up * DropLift, rotation);
     }
 
+    /// <summary>The item in hands leaves them and falls just in front of the player; false when
+    /// the hands are empty.</summary>
+    internal bool DropHeld()
+    {
+        Player player = Owner;
+        Item held = player != null && player.Holding != null ? player.Holding.HeldItem : null;
+        if (held == null) return false;
+        Drop(held, player.transform.position + player.transform.forward * 0.6f + Vector3.up * DropLift, player.transform.rotation);
+        return true;
+    }
+
     /// <summary>Takes the item out of the inventory (and out of the hands) without dropping it.</summary>
     public void RemoveItem(Item item)
     {

@@ -38,6 +38,7 @@ namespace Steamworks
             internal readonly List<ulong> Members = new List<ulong>();
             internal readonly Dictionary<ulong, Dictionary<string, string>> MemberData = new Dictionary<ulong, Dictionary<string, string>>();
             internal bool Public;
+            internal ulong Owner;
         }
 
         private static readonly Dictionary<ulong, Lobby> Lobbies = new Dictionary<ulong, Lobby>();
@@ -47,7 +48,7 @@ namespace Steamworks
         internal static CSteamID CreateLobby(bool isPublic)
         {
             var id = new CSteamID(_nextLobby++);
-            Lobbies[id.m_SteamID] = new Lobby { Public = isPublic };
+            Lobbies[id.m_SteamID] = new Lobby { Public = isPublic, Owner = SteamUser.Me.m_SteamID };
             JoinLobby(id, SteamUser.Me);
             return id;
         }
@@ -63,10 +64,11 @@ namespace Steamworks
             return Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l) ? l.Data : new Dictionary<string, string>();
         }
 
-        /// <summary>Puts a user in a lobby (a remote host's lobby is created on first join).</summary>
+        /// <summary>Puts a user in a lobby; a lobby not seen before is created with that user as its
+        /// owner (a remote host's lobby, on its first join).</summary>
         internal static void JoinLobby(CSteamID lobby, CSteamID member)
         {
-            if (!Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l)) Lobbies[lobby.m_SteamID] = l = new Lobby();
+            if (!Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l)) Lobbies[lobby.m_SteamID] = l = new Lobby { Owner = member.m_SteamID };
             if (!l.Members.Contains(member.m_SteamID)) l.Members.Add(member.m_SteamID);
         }
 
@@ -75,11 +77,18 @@ namespace Steamworks
             return Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l) && l.Data.TryGetValue(key, out string v) ? v : "";
         }
 
+        /// <summary>Only the lobby's owner may write its data.</summary>
         public static bool SetLobbyData(CSteamID lobby, string key, string value)
         {
-            if (!Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l)) return false;
+            if (!Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l) || l.Owner != SteamUser.Me.m_SteamID) return false;
             l.Data[key] = value;
             return true;
+        }
+
+        /// <summary>What the lobby's owner writes, as it reaches this client.</summary>
+        internal static void WriteLobbyData(CSteamID lobby, string key, string value)
+        {
+            if (Lobbies.TryGetValue(lobby.m_SteamID, out Lobby l)) l.Data[key] = value;
         }
 
         public static int GetNumLobbyMembers(CSteamID lobby)
