@@ -153,7 +153,6 @@ namespace UnityEngine
             Canvas.RaiseWillRender();
             GUI.BeginFrame();
             Phase("OnGUI");
-            Resume(typeof(WaitForEndOfFrame));
             Input.EndFrame();
             DestroyDue();
         }
@@ -200,10 +199,8 @@ namespace UnityEngine
                 object w = co.Wait;
                 bool ready;
                 if (kind == typeof(WaitForFixedUpdate)) ready = w is WaitForFixedUpdate;
-                else if (kind == typeof(WaitForEndOfFrame)) ready = w is WaitForEndOfFrame;
-                else if (w is WaitForFixedUpdate || w is WaitForEndOfFrame) ready = false;
+                else if (w is WaitForFixedUpdate) ready = false;
                 else if (w is WaitForSeconds ws) ready = Time.time + 1E-5f >= co.ResumeAt;
-                else if (w is CustomYieldInstruction cy) ready = !cy.keepWaiting;
                 else if (w is Coroutine other) ready = other.Done;
                 else ready = Time.frameCount > co.WaitFrame;
                 if (ready) Advance(co);
@@ -266,7 +263,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -344,17 +340,6 @@ namespace UnityEngine
         private static readonly List<KeyValuePair<string, Object>> _assets = new List<KeyValuePair<string, Object>>();
 
         internal static void Add(string path, Object asset) { _assets.Add(new KeyValuePair<string, Object>(path, asset)); }
-
-        public static T Load<T>(string path) where T : Object
-        {
-            foreach (var kv in _assets)
-            {
-                if (kv.Key != path) continue;
-                T hit = As<T>(kv.Value);
-                if (hit != null) return hit;
-            }
-            return null;
-        }
 
         public static T[] LoadAll<T>(string path) where T : Object
         {

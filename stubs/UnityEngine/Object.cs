@@ -9,8 +9,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
-
     public class Object
     {
         private static int _nextId;
@@ -23,8 +21,6 @@ namespace UnityEngine
             get { return this is Component c ? (c.gameObject != null ? c.gameObject.name : "") : _name; }
             set { if (this is Component c) { if (c.gameObject != null) c.gameObject.name = value; } else _name = value ?? ""; }
         }
-
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() { return _id; }
 
@@ -66,13 +62,13 @@ namespace UnityEngine
             go.transform.root.gameObject.MoveToScene(SceneManager.DontDestroyScene);
         }
 
-        public static T Instantiate<T>(T original) where T : Object { return (T)Clone(original, null, false, Vector3.zero, Quaternion.identity, true); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Clone(original, parent, false, Vector3.zero, Quaternion.identity, false); }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Clone(original, parent, false, Vector3.zero, Quaternion.identity, worldPositionStays); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Clone(original, null, true, position, rotation, true); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)Clone(original, parent, true, position, rotation, true); }
+        public static T Instantiate<T>(T original) where T : Object { return (T)Clone(original, null, false, Vector3.zero, Quaternion.identity); }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Clone(original, parent, false, Vector3.zero, Quaternion.identity); }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Clone(original, null, true, position, rotation); }
 
-        private static Object Clone(Object original, Transform parent, bool place, Vector3 pos, Quaternion rot, bool worldStays)
+        /// <summary>Under a parent the copy keeps its local pose unless placed; at the root it takes the
+        /// original's world pose.</summary>
+        private static Object Clone(Object original, Transform parent, bool place, Vector3 pos, Quaternion rot)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
@@ -91,7 +87,6 @@ namespace UnityEngine
             {
                 t.SetParentRaw(parent);
                 if (place) { t.position = pos; t.rotation = rot; }
-                else if (worldStays) { t.position = src.position; t.rotation = src.rotation; }
             }
             else
             {
@@ -175,9 +170,7 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeInHierarchy;
-        public bool isStatic { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) { return tag == t; }
         public Scene scene => new Scene(SceneHandle);
 
         public int layer
@@ -270,7 +263,6 @@ namespace UnityEngine
                 if (type.IsInstanceOfType(_components[i]) && !_components[i]._destroyed) return _components[i];
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
         public T[] GetComponents<T>()
         {
@@ -305,18 +297,6 @@ namespace UnityEngine
                 if (c != null) return (T)c;
             }
             return default(T);
-        }
-
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                if (!includeInactive && !t.gameObject._activeInHierarchy && !IsPrefab) continue;
-                Collect(t.gameObject, typeof(T), list, false, true);
-            }
-            return list.ToArray();
         }
 
         private static void Collect<T>(GameObject go, Type type, List<T> into, bool deep, bool includeInactive)
@@ -385,11 +365,9 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject != null ? _gameObject.transform : null;
         public string tag { get { return _gameObject.tag; } set { _gameObject.tag = value; } }
-        public bool CompareTag(string t) { return _gameObject.CompareTag(t); }
 
         public T GetComponent<T>() { return _gameObject.GetComponent<T>(); }
         public Component GetComponent(Type type) { return _gameObject.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) { return _gameObject.TryGetComponent(out component); }
         public T[] GetComponents<T>() { return _gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return _gameObject.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return _gameObject.GetComponentInChildren<T>(includeInactive); }
@@ -397,8 +375,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return _gameObject.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>() { return _gameObject.GetComponentInParent<T>(); }
         public T GetComponentInParent<T>(bool includeInactive) { return _gameObject.GetComponentInParent<T>(includeInactive); }
-        public T[] GetComponentsInParent<T>() { return _gameObject.GetComponentsInParent<T>(); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return _gameObject.GetComponentsInParent<T>(includeInactive); }
 
         internal void DestroyNow()
         {

@@ -120,7 +120,6 @@ namespace UnityEngine
             _pixels = new Color32[width * height];
         }
         public void SetPixel(int x, int y, Color c) { _pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) { return _pixels[y * width + x]; }
         public void LoadRawTextureData(byte[] data)
         {
             for (int i = 0; i < _pixels.Length && i * 4 + 3 < data.Length; i++)
