@@ -9,15 +9,11 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string guid, string name, string version)
         {
-            GUID = guid;
             Name = name;
-            Version = version;
         }
     }
 

@@ -1,7 +1,6 @@
 // Stand-in for FishNet, the networking library: one peer per process, which is the server (host)
 // or a client. NetworkBehaviour carries IsServerInitialized, ObjectId and Owner; Spawn registers an
 // object and gives it an id; NetworkConnection tells the local client apart from remote ones.
-using System.Collections.Generic;
 using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Object;
@@ -14,12 +13,11 @@ namespace FishNet.Managing
     {
         internal static bool IsServer;
         internal static bool IsClient;
-        internal static readonly NetworkConnection Local = new NetworkConnection(0, true);
+        internal static readonly NetworkConnection Local = new NetworkConnection(true);
         private static int _nextObjectId;
-        private static int _nextClientId;
 
         internal static int NextObjectId() { return ++_nextObjectId; }
-        internal static NetworkConnection NewRemote() { return new NetworkConnection(++_nextClientId, false); }
+        internal static NetworkConnection NewRemote() { return new NetworkConnection(false); }
 
         /// <summary>Starts this peer as host or as client: scene objects get their OnStart calls.</summary>
         public static void Start(bool asServer)
@@ -35,9 +33,8 @@ namespace FishNet.Connection
 {
     public sealed class NetworkConnection
     {
-        public int ClientId { get; }
         public bool IsLocalClient { get; }
-        internal NetworkConnection(int clientId, bool local) { ClientId = clientId; IsLocalClient = local; }
+        internal NetworkConnection(bool local) { IsLocalClient = local; }
     }
 }
 
@@ -88,5 +85,5 @@ namespace FishNet.Object.Synchronizing
 
 namespace FishNet.Transporting
 {
-    public enum Channel : byte { Reliable = 0, Unreliable = 1 }
+    public enum Channel : byte { }
 }

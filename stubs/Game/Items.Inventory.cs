@@ -14,9 +14,6 @@ public sealed class Inventory : MonoBehaviour
 
     private List<Item> _items = new List<Item>();
 
-    /// <summary>The carried items, the held one included.</summary>
-    internal IReadOnlyList<Item> Items => _items;
-
     private Player Owner => GetComponentInParent<Player>(true);
 
     /// <summary>Takes a loose item into the hands (physics off, held by the right hand); the item

@@ -321,8 +321,6 @@ public sealed class Projectile
     internal int Damage;
     internal float Force;
     internal byte Reason;
-    /// <summary>The collider it struck, or null when it fell in the water.</summary>
-    internal Collider Struck;
 }
 
 public static class ProjectileManager
@@ -330,15 +328,11 @@ public static class ProjectileManager
     /// <summary>How far a bullet flies before it drops into the sea.</summary>
     private const float Range = 250f;
 
-    /// <summary>The latest projectile fired.</summary>
-    internal static Projectile Last { get; private set; }
-
     /// <summary>Sends a projectile along the ray at once: it hits the first collider in the
     /// projectile layers (the shooter's own body left out), or the water if the ray meets the sea
     /// first or meets nothing.</summary>
     internal static void Fire(Projectile projectile, Vector3 origin, Vector3 direction)
     {
-        Last = projectile;
         Vector3 dir = direction.normalized;
         projectile.Position = origin;
         float water = WaterManager.GetWaterHeight(origin);
@@ -356,7 +350,6 @@ public static class ProjectileManager
         }
         if (struck && first.distance <= toWater)
         {
-            projectile.Struck = first.collider;
             Hit(projectile, dir, first);
             return;
         }

@@ -31,11 +31,11 @@ public sealed class SkinPreset
 
 public class Item : NetworkBehaviour
 {
-    public Player Holder { get; internal set; }
+    public Player Holder { get; private set; }
     public Player LastPlayer { get; private set; }
     public byte ID { get; internal set; }
     public ItemType Type { get; internal set; }
-    public bool IsQuestItem { get; internal set; }
+    public bool IsQuestItem { get; }
     public SkinPreset SkinPreset { get; internal set; }
     public byte CurSkin { get; private set; }
     public Transform HandModelRight { get; internal set; }
@@ -170,7 +170,7 @@ public class RigidbodySync : MonoBehaviour
 
 public class Tool : Item
 {
-    public Renderer HandsMesh { get; internal set; }
+    public Renderer HandsMesh { get; }
 
     /// <summary>Shows the animated hands that hold the tool.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

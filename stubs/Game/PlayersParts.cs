@@ -98,8 +98,8 @@ public sealed class PlayerHands : MonoBehaviour
     private Renderer _handModelLeft;
     private Renderer _handModelRight;
 
-    public Transform HandBoneLeft { get; internal set; }
-    public Transform HandBoneRight { get; internal set; }
+    public Transform HandBoneLeft { get; private set; }
+    public Transform HandBoneRight { get; private set; }
 
     internal void Attach(Player player, Transform right, Transform left)
     {
@@ -138,13 +138,8 @@ public sealed class PlayerHands : MonoBehaviour
 /// <summary>The arms' IK: which bones the hands follow.</summary>
 public sealed class PlayerArms : MonoBehaviour
 {
-    private Transform _rightTarget;
-    private Transform _leftTarget;
-
     public void SetIKTarget(Transform right, Transform left)
     {
-        _rightTarget = right;
-        _leftTarget = left;
     }
 }
 

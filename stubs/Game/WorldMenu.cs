@@ -220,7 +220,7 @@ public sealed class PauseManager : MonoBehaviour
 public sealed class ServerSettings : MonoBehaviour
 {
     public static ServerSettings Instance { get; private set; }
-    public static float DamageMultiplier { get; private set; } = 1f;
+    public static float DamageMultiplier { get; } = 1f;
     internal static bool FriendlyFire { get; private set; }
 
     private void Awake()

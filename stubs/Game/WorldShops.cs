@@ -7,9 +7,6 @@ using UnityEngine;
 public class Interactable : MonoBehaviour
 {
     private GameObject[] _modelsToOutline;
-    private bool _isInteractable = true;
-
-    internal bool IsInteractable => _isInteractable;
 
     protected virtual void Awake()
     {
@@ -18,7 +15,6 @@ public class Interactable : MonoBehaviour
 
     public void ToggleIsInteractable(bool to)
     {
-        _isInteractable = to;
     }
 
     public virtual void Interact(Player player)

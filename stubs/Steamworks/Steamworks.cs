@@ -13,7 +13,6 @@ namespace Steamworks
         public static bool operator !=(CSteamID a, CSteamID b) { return a.m_SteamID != b.m_SteamID; }
         public override bool Equals(object o) { return o is CSteamID c && c.m_SteamID == m_SteamID; }
         public override int GetHashCode() { return m_SteamID.GetHashCode(); }
-        public override string ToString() { return m_SteamID.ToString(); }
     }
 
     public static class SteamUser

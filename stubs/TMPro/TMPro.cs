@@ -16,7 +16,7 @@ namespace TMPro
     }
 
     [System.Flags]
-    public enum FontStyles { Normal = 0, Bold = 1 }
+    public enum FontStyles { Bold = 1 }
 
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
 
@@ -25,13 +25,13 @@ namespace TMPro
     /// <summary>A font; its material is the one its glyphs are drawn with.</summary>
     public class TMP_FontAsset : UnityEngine.Object
     {
-        public Material material { get; set; }
+        public Material material { get; }
     }
 
     public static class TMP_Settings
     {
-        /// <summary>The font texts use when none is given; set by whoever loads the fonts.</summary>
-        public static TMP_FontAsset defaultFontAsset { get; internal set; }
+        /// <summary>The font texts use when none is given.</summary>
+        public static TMP_FontAsset defaultFontAsset { get; }
     }
 
     public class TMP_Text : Graphic

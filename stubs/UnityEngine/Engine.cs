@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -288,7 +287,7 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get { return inFixedStep ? fixedDeltaTime : _delta; } internal set { _delta = value; } }
         private static float _delta;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
 

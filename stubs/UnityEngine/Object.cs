@@ -38,7 +38,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return !IsNull(o); }
 
         public static void Destroy(Object obj) { Destroy(obj, 0f); }
         public static void Destroy(Object obj, float t)
@@ -136,7 +135,7 @@ namespace UnityEngine
         public RequiresAttribute(Type type) { Type = type; }
     }
 
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4 }
 
     public sealed class GameObject : Object
     {
@@ -146,7 +145,6 @@ namespace UnityEngine
         internal int SceneHandle;
         private int _layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
         public GameObject(string name, params Type[] components)
         {
@@ -167,7 +165,6 @@ namespace UnityEngine
         internal GameObject(string name, bool bare) { this.name = name; }
 
         public Transform transform => _components.Count > 0 ? _components[0] as Transform : null;
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeInHierarchy;
         public string tag { get; set; } = "Untagged";
@@ -364,10 +361,8 @@ namespace UnityEngine
         internal GameObject _gameObject;
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject != null ? _gameObject.transform : null;
-        public string tag { get { return _gameObject.tag; } set { _gameObject.tag = value; } }
 
         public T GetComponent<T>() { return _gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return _gameObject.GetComponent(type); }
         public T[] GetComponents<T>() { return _gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return _gameObject.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return _gameObject.GetComponentInChildren<T>(includeInactive); }

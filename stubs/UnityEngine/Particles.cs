@@ -3,7 +3,7 @@
 // or drawn. The modules are views that write through to their system.
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemSimulationSpace { World = 1 }
     public enum ParticleSystemShapeType { Box = 5 }
     public enum ParticleSystemRenderMode { Billboard = 0 }
 

@@ -6,19 +6,19 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2, Multiply = 1, Maximum = 3 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
+    public enum ForceMode { Acceleration = 5 }
+    public enum RigidbodyInterpolation { Interpolate = 1 }
+    public enum CollisionDetectionMode { Continuous = 1 }
+    public enum PhysicsMaterialCombine { Minimum = 2 }
 
     [System.Flags]
     public enum RigidbodyConstraints
     {
         None = 0,
         FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+        FreezeRotationY = 32,
+        FreezePosition = 14, FreezeRotation = 112
     }
 
     public struct LayerMask
@@ -33,17 +33,6 @@ namespace UnityEngine
             for (int i = 0; i < Names.Length; i++)
                 if (Names[i] == name) return i;
             return -1;
-        }
-
-        public static int GetMask(params string[] names)
-        {
-            int m = 0;
-            foreach (string n in names)
-            {
-                int l = NameToLayer(n);
-                if (l >= 0) m |= 1 << l;
-            }
-            return m;
         }
 
         internal static void Name(int layer, string name) { Names[layer] = name; }
@@ -65,7 +54,6 @@ namespace UnityEngine
         public float bounciness;
         public PhysicsMaterialCombine frictionCombine;
         public PhysicsMaterialCombine bounceCombine;
-        public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
     }
 
@@ -76,15 +64,11 @@ namespace UnityEngine
         public float distance;
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public class Collision
     {
         public Collider collider { get; internal set; }
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
@@ -93,7 +77,6 @@ namespace UnityEngine
         public bool enabled { get { return _enabled; } set { _enabled = value; } }
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get { return sharedMaterial; } set { sharedMaterial = value; } }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.one);
@@ -181,7 +164,7 @@ namespace UnityEngine
 
     public sealed class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        public Mesh sharedMesh { get; }
         internal override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }
 
@@ -217,13 +200,9 @@ namespace UnityEngine
             if (isKinematic) return;
             switch (mode)
             {
-                case ForceMode.Impulse: linearVelocity += force / Mathf.Max(mass, 1E-4f); break;
-                case ForceMode.VelocityChange: linearVelocity += force; break;
                 case ForceMode.Acceleration: linearVelocity += force * Time.fixedDeltaTime; break;
-                default: linearVelocity += force / Mathf.Max(mass, 1E-4f) * Time.fixedDeltaTime; break;
             }
         }
-        public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
     }
 
     public static class Physics
@@ -249,11 +228,6 @@ namespace UnityEngine
             return Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-        {
-            return Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             var hits = new List<RaycastHit>();
@@ -266,11 +240,6 @@ namespace UnityEngine
                 if (c.Cast(origin, dir, maxDistance, out RaycastHit h)) hits.Add(h);
             }
             return hits.ToArray();
-        }
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
-        {
-            return RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         }
 
         /// <summary>One fixed step: kinematic moves, gravity and resting, then the stay messages.</summary>

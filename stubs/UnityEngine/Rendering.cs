@@ -1,26 +1,26 @@
 // Stand-in for the Unity engine's rendering types (no renderer): materials, shaders, meshes,
-// textures, renderers, lights, cameras, particle systems and RenderSettings hold their values and
+// textures, renderers, lights, cameras and RenderSettings hold their values and
 // nothing is drawn. Shader.Find knows the game's shader names and their properties.
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, Int = 5 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum ShaderPropertyType { Color = 0, Vector = 1, Texture = 4 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum AmbientMode { Flat = 3 }
     public enum TextureDimension { Tex2D = 2, Cube = 4 }
 }
 
 namespace UnityEngine
 {
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum FogMode { ExponentialSquared = 3 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightType { Directional = 1, Point = 2 }
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum MaterialGlobalIlluminationFlags { RealtimeEmissive = 1 }
 
     public sealed class Shader : Object
     {
@@ -58,7 +58,7 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-        public Shader shader { get; set; }
+        public Shader shader { get; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
@@ -154,7 +154,6 @@ namespace UnityEngine
         {
             var m = new Mesh { name = type.ToString() };
             Vector3 size = type == PrimitiveType.Plane ? new Vector3(10f, 0f, 10f)
-                : type == PrimitiveType.Quad ? new Vector3(1f, 1f, 0f)
                 : type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
             m._vertices = new Vector3[24];
             m.colors32 = new Color32[24];
@@ -166,7 +165,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
@@ -284,10 +282,10 @@ namespace UnityEngine
     {
         public static Material skybox { get; set; }
         public static Color ambientLight { get; set; } = new Color(0.5f, 0.5f, 0.5f);
-        public static AmbientMode ambientMode { get; set; } = AmbientMode.Skybox;
+        public static AmbientMode ambientMode { get; set; }
         public static bool fog { get; set; }
         public static Color fogColor { get; set; } = Color.gray;
-        public static FogMode fogMode { get; set; } = FogMode.Linear;
+        public static FogMode fogMode { get; set; }
         public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300f;

@@ -6,9 +6,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
+    public enum FontStyle { Normal = 0, Bold = 1 }
+    public enum TextAnchor { UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4 }
 
     public sealed class Canvas : Behaviour
     {
@@ -22,8 +22,7 @@ namespace UnityEngine
     /// <summary>Padding inside a layout group: left, right, top, bottom.</summary>
     public sealed class RectOffset
     {
-        internal readonly int Left, Right, Top, Bottom;
-        public RectOffset(int left, int right, int top, int bottom) { Left = left; Right = right; Top = top; Bottom = bottom; }
+        public RectOffset(int left, int right, int top, int bottom) { }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -43,7 +42,7 @@ namespace UnityEngine
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public GUIStyleState normal { get; } = new GUIStyleState();
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)

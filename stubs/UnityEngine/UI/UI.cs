@@ -75,7 +75,7 @@ namespace UnityEngine.UI
     [Requires(typeof(RectTransform))]
     public class ContentSizeFitter : MonoBehaviour
     {
-        public enum FitMode { Unconstrained = 0, PreferredSize = 2 }
+        public enum FitMode { PreferredSize = 2 }
 
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
@@ -84,7 +84,7 @@ namespace UnityEngine.UI
     [Requires(typeof(RectTransform))]
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1 }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
