@@ -143,7 +143,7 @@ namespace Tests
         public void TheArenaIsRebuiltFromTheSeedAndRound()
         {
             string[] shows = Joiner("lobby htf_pvp 1; run 1; " + State("1,2,2,3,0,SEED,0,0,20,90") + "; run 0.5; show; "
-                + State("1,2,3,3,0,SEED,0,0,20,90") + "; run 0.5; show; " + State("0,1,0,-1,0,SEED,0,0,20,90") + "; run 0.5; show; "
+                + State("1,2,3,3,0,SEED,0,0,20,90") + "; run 0.5; show; look Ground; " + State("0,1,0,-1,0,SEED,0,0,20,90") + "; run 0.5; show; look Ground; "
                 + State("1,2,8,3,0,SEED,0,0,20,90") + "; run 3; show; "
                 + State("1,1,0,-1,0,SEED,0,0,20,90") + "; chat Hosty: [PVP] newmatch; run 1; show");
             Assert.Single(Regex.Matches(string.Concat(shows), Regex.Escape(Plan)));
@@ -151,7 +151,9 @@ namespace Tests
             Assert.Contains("arena: HowToFishPvpArena at (300.00, 0.00, 85.00), 0 pads, 4 spawns", shows[1]);
             Assert.Contains("arena: HowToFishPvpArena at (300.00, 26.00, 85.00), 13 pads, 4 spawns", shows[2]);
             Assert.Single(Regex.Matches(shows[2], "HowToFishPvpArena"));
+            Assert.Contains("Ground: renderer off", shows[2]);
             Assert.DoesNotContain("arena:", shows[3]);
+            Assert.Contains("Ground: renderer on", shows[3]);
             Assert.Contains("Snow Island on island=1", shows[3]);
             Assert.DoesNotContain("HowToFishPvpArena", shows[4]);
             Assert.Contains("arena: HowToFishPvpSnow", shows[4]);
