@@ -63,7 +63,7 @@ namespace Example
         private static void Key(string[] w)
         {
             if (w.Length < 2 || !Enum.TryParse(w[1], true, out KeyCode key) || key == KeyCode.None)
-                throw new UsageException("Usage: key F7|F8|F9|Escape");
+                throw new UsageException("Usage: key F7|F8|F9|Escape|R");
             Input.PressKey(key);
             Engine.Frame();
         }

@@ -288,7 +288,7 @@ namespace Example
             foreach (Transform child in t) Describe(child, depth + 1, sb);
         }
 
-        /// <summary>An object by name or by the end of its hierarchy path; live objects first.</summary>
+        /// <summary>An object by name or by the end of its hierarchy path, inactive ones included.</summary>
         internal static GameObject Find(string path)
         {
             if (string.IsNullOrEmpty(path)) return null;

@@ -186,9 +186,8 @@ public sealed class PlayerDying : MonoBehaviour
     {
         if (!IsDead || _player == null || _player.Vitals == null) return;
         _player.Vitals.ServerResetVitals();
-        SpawnManager spawn = FindObjectOfType<SpawnManager>();
-        if (spawn != null && spawn.SpawnPoint != null)
-            _player.LocalTeleport(spawn.SpawnPoint.position, spawn.SpawnPoint.eulerAngles.y, true);
+        Vector3 at = OnlineIslandManager.SpawnPoint(out float yaw);
+        _player.LocalTeleport(at, yaw, true);
     }
 
     /// <summary>What a death looks like: the living body is hidden.</summary>
