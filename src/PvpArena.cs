@@ -790,8 +790,9 @@ namespace HowToFishPvp
             _spawns.Clear();
             if (_root != null)
             {
-                // Destroy is deferred to the end of the frame. _root is cleared at once so nothing
-                // below still uses it.
+                // Destroy is deferred to the end of the frame. _root is switched off and cleared at
+                // once so nothing below, FindOpenWater's rays included, still uses it.
+                _root.SetActive(false);
                 UnityEngine.Object.Destroy(_root);
             }
 
