@@ -87,7 +87,7 @@ namespace HowToFishPvp
             {
                 _lastState = state;
                 if (state == 1) PvpSession.CenterBanner = "WATER WILL RISE";
-                else if (state == 2 && PvpSession.CenterBanner == "WATER WILL RISE") PvpSession.CenterBanner = "";
+                else if (PvpSession.CenterBanner == "WATER WILL RISE") PvpSession.CenterBanner = "";
             }
 
             if (state == 2)

@@ -80,7 +80,8 @@ namespace Tests
             string[] shows = Joiner("lobby htf_pvp 1; " + State("0,1,0,-1,0,0,0,0,5,60") + "; lobby htf_sc Hosty=0;Joe=0; chat Hosty: [PVP] waiting for players; run 1; show"
                 + "; " + State("1,2,1,3,0,SEED,0,0,5,60") + "; chat Hosty: [PVP] PVP Round 1/5; chat Hosty: [PVP] 3; show"
                 + "; " + State("1,3,1,0,0,SEED,1,0,5,60") + "; chat Hosty: [PVP] GO; chat Hosty: [PVP] floodwarn; show"
-                + "; " + State("1,4,1,-1,0,SEED,2,0,5,60") + "; lobby htf_sc Hosty=1;Joe=0; chat Hosty: [PVP] floodrise; chat Hosty: [PVP] Hosty wins round 1; show");
+                + "; " + State("1,4,1,-1,0,SEED,2,0,5,60") + "; lobby htf_sc Hosty=1;Joe=0; chat Hosty: [PVP] floodrise; chat Hosty: [PVP] Hosty wins round 1; show"
+                + "; " + State("1,3,2,0,0,SEED,1,0,5,60") + "; " + State("1,4,2,-1,0,SEED,0,0,5,60") + "; " + State("1,2,3,3,0,SEED,0,0,5,60") + "; show");
             Assert.Contains("match stopped, phase WaitingForPlayers, round 0/5, length 60s, countdown -1", shows[1]);
             Assert.Contains("hud: PVP MODE | Waiting for host to start", shows[1]);
             Assert.DoesNotContain("chat:", shows[1]);
@@ -92,6 +93,9 @@ namespace Tests
             Assert.Contains("scores: Hosty 1, Joe 0", shows[4]);
             Assert.Contains("chat: Hosty: [PVP] Hosty wins round 1", shows[4]);
             Assert.Equal(2, Regex.Matches(shows[4], "chat: ").Count);
+            Assert.Contains("phase Countdown, round 3/5, length 60s, countdown 3", shows[5]);
+            Assert.Contains("| 3 | 3", shows[5]);
+            Assert.DoesNotContain("WATER WILL RISE", shows[5]);
         }
 
         [Fact]
