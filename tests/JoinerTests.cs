@@ -169,8 +169,8 @@ namespace Tests
             string host = Host.Run("run 1; click HowToFishPvpModeButton; run 3; join Quill 76561190000000002; join Marek 76561190000000003; key F8; run 9"
                 + "; key F9; run 9; key F9; run 9; key F9; run 9; key F9; run 10.5; key F9; run 9", 31);
             string seed = Regex.Match(host, "Map plan seed=(\\d+)").Groups[1].Value;
-            string joiner = string.Concat(Joiner("lobby htf_pvp 1; run 1" + string.Concat(new[] { 4, 5, 6 }.Select(r => "; lobby htf_st 1,2," + r + ",3,0," + seed
-                + ",0,0,20,90; run 3; lobby htf_st 1,3," + r + ",0,0," + seed + ",0,0,20,90; run 10"))));
+            string joiner = Joiner("lobby htf_pvp 1; run 1" + string.Concat(new[] { 4, 5, 6 }.Select(r => "; lobby htf_st 1,2," + r + ",3,0," + seed
+                + ",0,0,20,90; run 3; lobby htf_st 1,3," + r + ",0,0," + seed + ",0,0,20,90; run 10")))[0];
             Assert.Equal(Arenas(host).Skip(1), Arenas(joiner));
         }
 
