@@ -11,9 +11,8 @@ namespace Tests
 {
     public class ArenaTests
     {
-        private const string Server = "run 1; click HowToFishPvpModeButton; run 3";
         /// <summary>A two-player match, run into round 1's fight.</summary>
-        private const string Match = Server + "; join Bob 76561190000000002; key F8; run 9";
+        private const string Match = Host.PvpServer + "; join Bob 76561190000000002; key F8; run 9";
         /// <summary>F9 ends the round; 9 s later the next one is fighting.</summary>
         private const string Next = "; key F9; run 9";
         private const string Settings = "; key Escape; click ServerSettingsButton; run 1";
@@ -61,9 +60,9 @@ namespace Tests
         [Fact]
         public void MapPlanKeepsItsRulesForTwentyAndFiveRounds()
         {
-            string five = Server + Settings + "; click PvpRoundsRow/DifficultyPrev; click PvpRoundsRow/DifficultyPrev"
+            string five = Host.PvpServer + Settings + "; click PvpRoundsRow/DifficultyPrev; click PvpRoundsRow/DifficultyPrev"
                 + "; click PvpRoundsRow/DifficultyPrev; key Escape; run 1; key F8; run 2";
-            string[] twenty = Plan(Host.Run(Server + "; key F8; run 2", 9));
+            string[] twenty = Plan(Host.Run(Host.PvpServer + "; key F8; run 2", 9));
             string[] a = Plan(Host.Run(five, 9)), b = Plan(Host.Run(five, 9));
             Assert.Equal(new[] { "None", "OceanBridge" }, twenty.Take(2));
             Assert.Equal(3, twenty.Count(m => m == "None"));
@@ -202,7 +201,7 @@ namespace Tests
         public void PlayersTakeMarksFromFirstToLastAndDropsLandOnTheArena()
         {
             // Seed 9: a solo host on Docks (round 2), then three players on Falling Floors (round 3).
-            string shown = Host.Run(Server + "; key F8; run 9" + Next + "; show; look Player Host"
+            string shown = Host.Run(Host.PvpServer + "; key F8; run 9" + Next + "; show; look Player Host"
                 + "; join Bob 76561190000000002; join Carl 76561190000000003; run 1" + Next + "; run 5; show"
                 + "; look Player Host; look Player Bob; look Player Carl; tree HowToFishPvpArena", 9);
             // Alone: the first mark, facing the last one.
@@ -231,7 +230,7 @@ namespace Tests
         public void FloodWarnsRisesToItsCapAndRecedes()
         {
             // Round length 45 s: the warning comes at 27.5 s of the fight, the rise 3.5 s later.
-            string shown = Host.Run(Server + "; join Bob 76561190000000002" + Settings + "; click PvpLengthRow/DifficultyNext"
+            string shown = Host.Run(Host.PvpServer + "; join Bob 76561190000000002" + Settings + "; click PvpLengthRow/DifficultyNext"
                 + "; click PvpLengthRow/DifficultyNext; click PvpLengthRow/DifficultyNext; key Escape; run 1; key F8; run 9" + Next + Next
                 + "; run 22.75; show; run 1; show; run 1; show; run 1; show; run 1; show; run 1; show; run 1; show; run 36; show; key F9; run 0.5; show", 3);
             Assert.Contains("Round length set to 45", shown);

@@ -8,6 +8,12 @@ namespace Tests
 {
     internal static class Host
     {
+        /// <summary>The host's PVP server, from the menu button.</summary>
+        internal const string PvpServer = "run 1; click HowToFishPvpModeButton; run 3";
+        /// <summary>The host's PVP server with Bob joined, and with Cid too.</summary>
+        internal const string TwoPlayers = "click HowToFishPvpModeButton; join Bob 76561190000000002; run 2";
+        internal const string ThreePlayers = "click HowToFishPvpModeButton; join Bob 76561190000000002; join Cid 76561190000000003; run 2";
+
         internal static string Run(string script, int seed = 1, string options = "")
         {
             string dll = Path.Combine(AppContext.BaseDirectory, "Example.dll");

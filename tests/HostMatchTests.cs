@@ -7,7 +7,6 @@ namespace Tests
 {
     public class HostMatchTests
     {
-        private const string TwoPlayers = "click HowToFishPvpModeButton; join Bob 76561190000000002; run 2";
 
         private static int Count(string text, string part)
         {
@@ -29,7 +28,7 @@ namespace Tests
         [Fact]
         public void F8StartsOneMatchOnTheHost()
         {
-            string shown = Host.Run(TwoPlayers + "; key F8; run 3; key F8; run 3; show");
+            string shown = Host.Run(Host.TwoPlayers + "; key F8; run 3; key F8; run 3; show");
             Assert.Equal(1, Count(shown, "Map plan seed="));
             Assert.Equal(1, Count(shown, "[HowToFishPvp] PVP Round 1/20"));
             Assert.Contains("session: queued, match running", shown);
@@ -38,7 +37,7 @@ namespace Tests
         [Fact]
         public void ARoundCountsDownFrozenThenFights()
         {
-            string shown = Host.Run(TwoPlayers + "; pickup Host; key F8; run 2.6; show; move Bob 0 1; run 1; show; move Bob 0 0; run 3; move Bob 0 1; run 1; show");
+            string shown = Host.Run(Host.TwoPlayers + "; pickup Host; key F8; run 2.6; show; move Bob 0 1; run 1; show; move Bob 0 0; run 3; move Bob 0 1; run 1; show");
             string[] shows = shown.Split("> show");
             Assert.Contains("phase Countdown, round 1/20, length 90s, countdown 3", shows[1]);
             Assert.Contains("player Host at (596.60, 2.00, 5.00) hp 100 food 100 (you)", shows[1]);
@@ -53,7 +52,7 @@ namespace Tests
         [Fact]
         public void TheLastOneAliveWinsTheRoundAndTheDeadComeBack()
         {
-            string shown = Host.Run(TwoPlayers + "; key F8; run 9; hit Host Bob 150; show; run 1; show");
+            string shown = Host.Run(Host.TwoPlayers + "; key F8; run 9; hit Host Bob 150; show; run 1; show");
             string[] shows = shown.Split("> show");
             Assert.Contains("player Bob at", shows[1]);
             Assert.Contains("hp 0 food 100 dead", shows[1]);
@@ -67,7 +66,7 @@ namespace Tests
         [Fact]
         public void F9OrTheTimeCapEndsARoundForTheHealthiest()
         {
-            string shown = Host.Run(TwoPlayers + "; key F8; run 9; hit Bob Host 30; key F9; run 1; show; run 160; show");
+            string shown = Host.Run(Host.TwoPlayers + "; key F8; run 9; hit Bob Host 30; key F9; run 1; show; run 160; show");
             Assert.Contains("Bob wins round 1", shown);
             Assert.Contains("Round 2 — no winner", shown);
         }
@@ -75,7 +74,7 @@ namespace Tests
         [Fact]
         public void AMatchEndsWithItsWinnerThenANewMatchBegins()
         {
-            string shown = Host.Run(TwoPlayers + "; key Escape; click ServerSettingsButton; run 1"
+            string shown = Host.Run(Host.TwoPlayers + "; key Escape; click ServerSettingsButton; run 1"
                 + "; click PvpRoundsRow/DifficultyPrev; click PvpRoundsRow/DifficultyPrev; click PvpRoundsRow/DifficultyPrev; key Escape; key F8"
                 + "; run 10; hit Host Bob 150; run 10; hit Bob Host 150; run 10; hit Host Bob 150; run 10; key F9; run 10; hit Host Bob 150; run 1; show; run 8; show; run 2");
             string[] shows = shown.Split("> show");

@@ -6,13 +6,11 @@ namespace Tests
 {
     public class HostRulesTests
     {
-        private const string TwoPlayers = "click HowToFishPvpModeButton; join Bob 76561190000000002; run 2";
-        private const string ThreePlayers = "click HowToFishPvpModeButton; join Bob 76561190000000002; join Cid 76561190000000003; run 2";
 
         [Fact]
         public void HudShowsTheLobbyThenTheScoreboardCountdownAndBanners()
         {
-            string shown = Host.Run(TwoPlayers + "; show; key F8; run 2.6; show; run 6.4; hit Bob Host 150; run 1; tree HowToFishPvpHud");
+            string shown = Host.Run(Host.TwoPlayers + "; show; key F8; run 2.6; show; run 6.4; hit Bob Host 150; run 1; tree HowToFishPvpHud");
             string[] shows = shown.Split("> show");
             Assert.Contains("hud: PVP MODE | Waiting for players... host press F8 to start", shows[1]);
             Assert.Contains("hud: Bob | 0 | Host | 0 | 3 | 3", shows[2]);
@@ -25,7 +23,7 @@ namespace Tests
         [Fact]
         public void WithoutAFontTheHudFallsBackToOnGuiLabels()
         {
-            string shown = Host.Run(TwoPlayers + "; show; key F8; run 2.6; show", 1, "--no-font");
+            string shown = Host.Run(Host.TwoPlayers + "; show; key F8; run 2.6; show", 1, "--no-font");
             string[] shows = shown.Split("> show");
             Assert.Contains("gui: PVP MODE | Waiting for players... host press F8 to start", shows[1]);
             Assert.Contains("gui: PVP MODE | Bob  0   |   Host  0 | 3", shows[2]);
@@ -35,7 +33,7 @@ namespace Tests
         [Fact]
         public void SafePeriodsBlockDamageUntilTheFight()
         {
-            string shown = Host.Run(TwoPlayers + "; hit Bob Host 30; show; key F8; run 2.6; hit Bob Host 30; show; run 6.4; hit Bob Host 30; show");
+            string shown = Host.Run(Host.TwoPlayers + "; hit Bob Host 30; show; key F8; run 2.6; hit Bob Host 30; show; run 6.4; hit Bob Host 30; show");
             string[] shows = shown.Split("> show");
             Assert.Contains("player Host at (296.60, 2.00, 5.00) hp 100", shows[1]);
             Assert.Contains("phase Countdown", shows[2]);
@@ -47,7 +45,7 @@ namespace Tests
         [Fact]
         public void ShopsNpcsGamblingBoatsAndRadiosAreBlockedAndHidden()
         {
-            string shown = Host.Run(TwoPlayers + "; interact Host ItemShop; interact Bob Fisherman; interact Bob BetButton; interact Host Wheel; show; tree Island1");
+            string shown = Host.Run(Host.TwoPlayers + "; interact Host ItemShop; interact Bob Fisherman; interact Bob BetButton; interact Host Wheel; show; tree Island1");
             Assert.DoesNotContain("holding", shown);
             Assert.DoesNotContain("[NPC]", shown);
             Assert.DoesNotContain("[Casino]", shown);
@@ -71,7 +69,7 @@ namespace Tests
         [Fact]
         public void InPvpNoHungerNoDeathScreenNoGiveUpAndNoSlap()
         {
-            string shown = Host.Run(ThreePlayers + "; run 30; show; key F8; run 8.2; hit Bob Host 150; key R; pickup Bob; swing Bob; run 1; show");
+            string shown = Host.Run(Host.ThreePlayers + "; run 30; show; key F8; run 8.2; hit Bob Host 150; key R; pickup Bob; swing Bob; run 1; show");
             string[] shows = shown.Split("> show");
             Assert.Contains("hp 100 food 100 (you)", shows[1]);
             Assert.Contains("hp 0 food 100 dead", Host.Line(shows[2], "player Host"));
@@ -96,7 +94,7 @@ namespace Tests
         [Fact]
         public void ALethalHitPutsItsAttackerOnTheScoreboard()
         {
-            string shown = Host.Run(ThreePlayers + "; key F8; run 9; join Dan 76561190000000004; hit Dan Bob 20; show; hit Dan Bob 150; show", 1, "--no-font");
+            string shown = Host.Run(Host.ThreePlayers + "; key F8; run 9; join Dan 76561190000000004; hit Dan Bob 20; show; hit Dan Bob 150; show", 1, "--no-font");
             string[] shows = shown.Split("> show");
             Assert.DoesNotContain("Dan", shows[1].Substring(shows[1].IndexOf("scores:"), 40));
             Assert.Contains("scores: Bob 0, Cid 0, Host 0, Dan 0", shows[2]);
@@ -105,7 +103,7 @@ namespace Tests
         [Fact]
         public void WeaponsRainSlowlyFromGoAndAreWipedAfterTheRound()
         {
-            string shown = Host.Run(TwoPlayers + "; key F8; run 7; show; run 8; show; key F9; run 1; show");
+            string shown = Host.Run(Host.TwoPlayers + "; key F8; run 7; show; run 8; show; key F9; run 1; show");
             string[] shows = shown.Split("> show");
             Assert.Contains("Combat drops: 4 [Pistol, Assault Rifle, Knife, Dynamite]", shown);
             Assert.Equal(4, System.Text.RegularExpressions.Regex.Matches(shows[1], "falling 3.34 m/s").Count);

@@ -6,7 +6,6 @@ namespace Tests
 {
     public class MenuTests
     {
-        private const string PvpServer = "run 1; click HowToFishPvpModeButton; run 3";
         private const string OpenSettings = "key Escape; click ServerSettingsButton; run 1";
 
         [Fact]
@@ -22,7 +21,7 @@ namespace Tests
         [Fact]
         public void PvpModeButtonCreatesThePrivatePvpServer()
         {
-            string shown = Host.Run(PvpServer + "; show");
+            string shown = Host.Run(Host.PvpServer + "; show");
             Assert.Contains("session: queued, match stopped, phase WaitingForPlayers", shown);
             Assert.Contains("save: \"PVP Arena\" island 1 max 255", shown);
             Assert.Contains("island: Island1 (scene build index 2)", shown);
@@ -51,7 +50,7 @@ namespace Tests
         [Fact]
         public void RoundsAndRoundLengthRowsStepWithWrapAround()
         {
-            string shown = Host.Run(PvpServer + "; " + OpenSettings + "; tree Rows"
+            string shown = Host.Run(Host.PvpServer + "; " + OpenSettings + "; tree Rows"
                 + "; click PvpRoundsRow/DifficultyPrev; click PvpRoundsRow/DifficultyPrev; click PvpRoundsRow/DifficultyPrev; click PvpRoundsRow/DifficultyPrev"
                 + "; click PvpLengthRow/DifficultyNext; click PvpLengthRow/DifficultyNext; click PvpLengthRow/DifficultyNext; run 2; show"
                 + "; key F7; key Escape; run 1; tree Rows");
@@ -76,7 +75,7 @@ namespace Tests
         [Fact]
         public void SettingsArrowsChangeNothingWhileAMatchRuns()
         {
-            string shown = Host.Run(PvpServer + "; join Bob 76561190000000002; key F8; run 1; " + OpenSettings
+            string shown = Host.Run(Host.PvpServer + "; join Bob 76561190000000002; key F8; run 1; " + OpenSettings
                 + "; click PvpRoundsRow/DifficultyNext; click PvpLengthRow/DifficultyNext; run 1; show");
             Assert.Contains("match running", shown);
             Assert.DoesNotContain("Rounds set to", shown);

@@ -9,8 +9,6 @@ namespace Tests
     public class WeaponTests
     {
         private const string Bob = "76561190000000002";
-        private const string Two = "click HowToFishPvpModeButton; join Bob " + Bob + "; run 2";
-        private const string Three = "click HowToFishPvpModeButton; join Bob " + Bob + "; join Cid 76561190000000003; run 2";
         private const string Fight = "; key F8; run 12";
 
         private static string[] Shows(string output)
@@ -32,7 +30,7 @@ namespace Tests
         [Fact]
         public void BoomPistolShotsExplodeForTheShooterAndAJoinersShotIsHeardOnce()
         {
-            string[] s = Shows(Host.Run(Two + Fight + "; show; pickup Host; aim Host 903.4 3 5; shoot Host; show"
+            string[] s = Shows(Host.Run(Host.TwoPlayers + Fight + "; show; pickup Host; aim Host 903.4 3 5; shoot Host; show"
                 + "; run 1; member " + Bob + " htf_b 896.60 2.50 5.00 1; run 2; show", 53));
             Assert.Contains("item: Pistol(Clone) at (900.70, 2.13, 8.81), skin Ruby, sight Red Dot Sight, PvpBoomMark\n", s[1]);
             Assert.Matches(@"sent: \[PVP\] boomgun \d+\nsent: \[PVP\] mythic\n", s[1]);
@@ -46,7 +44,7 @@ namespace Tests
         [Fact]
         public void SpikeRifleShotsLaunchUrchinsAtTheNearestOtherPlayerEightAtMostFor22Seconds()
         {
-            string script = Three + Fight + "; pickup Host; aim Host 605 2 9; shoot Host; member " + Bob + " htf_f 598.00 2.00 -1.00 1; show";
+            string script = Host.ThreePlayers + Fight + "; pickup Host; aim Host 605 2 9; shoot Host; member " + Bob + " htf_f 598.00 2.00 -1.00 1; show";
             for (int i = 0; i < 8; i++) script += "; run 0.15; shoot Host";
             string[] s = Shows(Host.Run(script + "; show; run 22; show", 73));
             Assert.Contains("holding Assault Rifle(Clone), skin Diamond, sight Red Dot Sight, PvpSpikeMark (you)", s[1]);
@@ -62,7 +60,7 @@ namespace Tests
         [Fact]
         public void CloakKnifeHidesItsHolderFromEveryOtherClientUntilASwing()
         {
-            string[] s = Shows(Host.Run(Three + Fight + "; pickup Host; pickup Bob; run 1; show; member " + Bob + " htf_c 1; show"
+            string[] s = Shows(Host.Run(Host.ThreePlayers + Fight + "; pickup Host; pickup Bob; run 1; show; member " + Bob + " htf_c 1; show"
                 + "; swing Host; run 1; show; member " + Bob + " htf_c 0; show", 147));
             Assert.Contains("holding Knife(Clone), skin Galaxy, PvpCloakMark (you)", s[1]);
             Assert.Contains("sent: [PVP] cloak 76561190000000001 1", s[1]);
@@ -81,7 +79,7 @@ namespace Tests
         [Fact]
         public void RopePistolTagsThenRopesAndTheRopedJoinerHangsUntilTheWipe()
         {
-            string[] s = Shows(Host.Run(Three + Fight + "; pickup Host; aim Host 903.51 3 7.03; shoot Host; show"
+            string[] s = Shows(Host.Run(Host.ThreePlayers + Fight + "; pickup Host; aim Host 903.51 3 7.03; shoot Host; show"
                 + "; run 1; aim Host 900 3 0.95; shoot Host; run 1; show; hit Host Bob 150; show", 67));
             Assert.Contains("holding Pistol(Clone), skin Yellow, sight Red Dot Sight, PvpGlueMark (you)", s[1]);
             Assert.Contains("sent: [PVP] gluetag " + Bob + "\n", s[1]);
@@ -102,7 +100,7 @@ namespace Tests
         [Fact]
         public void GrabDragsTheAimedPlayerInFrontAndTheJoinersGrabTravelsBothWays()
         {
-            string[] s = Shows(Host.Run(Three + "; aim Host 303.51 3.6 7.03; move Host 0 1; run 1.1; move Host 0 0; run 0.5"
+            string[] s = Shows(Host.Run(Host.ThreePlayers + "; aim Host 303.51 3.6 7.03; move Host 0 1; run 1.1; move Host 0 0; run 0.5"
                 + "; mouse 1 down; run 0.5; aim Host 290 3.6 7.03; run 1; show; mouse 1 up; run 0.5; show"
                 + "; member " + Bob + " htf_a " + Bob + " 301.00 3.40 3.00; member " + Bob + " htf_g 76561190000000003 301.00 2.00 3.50; run 1; show"));
             Assert.StartsWith("player Bob at (301.49, 2.00, 7.02) hp 100", Host.Line(s[1], "player Bob"));
@@ -124,7 +122,7 @@ namespace Tests
         [Fact]
         public void TheRightButtonWithAWeaponInHandGrabsNothingAndEmptyHandsHoldOnToTheGround()
         {
-            string[] s = Shows(Host.Run(Two + Fight + "; pickup Host; aim Host 903.4 3.6 5; move Host 0 1; run 1; move Host 0 0"
+            string[] s = Shows(Host.Run(Host.TwoPlayers + Fight + "; pickup Host; aim Host 903.4 3.6 5; move Host 0 1; run 1; move Host 0 0"
                 + "; mouse 1 down; run 0.5; aim Host 890 3.6 5; run 0.5; show; drop Host; mouse 1 up; aim Host 900.7 2 5; mouse 1 down"
                 + "; move Host 0 1; run 1; show; mouse 1 up; run 0.5; show", 53));
             Assert.StartsWith("player Host at (901.70, 2.00, 5.00) hp 100 food 100 holding Pistol(Clone)", Host.Line(s[1], "player Host"));
@@ -139,7 +137,7 @@ namespace Tests
         [Fact]
         public void ARopeTagWaitsEightSecondsARepeatHitKeepsItAndSixteenStrandsAtMost()
         {
-            string[] s = Shows(Host.Run(Three + Fight + "; pickup Host; aim Host 903.51 3 7.03; shoot Host; run 0.5; shoot Host; run 1"
+            string[] s = Shows(Host.Run(Host.ThreePlayers + Fight + "; pickup Host; aim Host 903.51 3 7.03; shoot Host; run 0.5; shoot Host; run 1"
                 + "; aim Host 900 3 0.95; shoot Host; show; run 0.5; aim Host 903.51 3 7.03; shoot Host; run 9; aim Host 900 3 0.95; shoot Host; show", 67));
             Assert.Contains("sent: [PVP] gluetag " + Bob + "\n", s[1]);
             Assert.Contains("sent: [PVP] glue 900.00 2.85 0.95 " + Bob + " ", s[1]);
@@ -159,7 +157,7 @@ namespace Tests
         [Fact]
         public void ACloakEndsOnAClickAndADroppedKnifeCloaksAgainWhenPickedUp()
         {
-            string[] s = Shows(Host.Run(Three + Fight + "; pickup Host; run 1; mouse 0 down; run 0.5; mouse 0 up; run 1; show"
+            string[] s = Shows(Host.Run(Host.ThreePlayers + Fight + "; pickup Host; run 1; mouse 0 down; run 0.5; mouse 0 up; run 1; show"
                 + "; drop Host; run 1; show; pickup Host; run 1; show", 147));
             Assert.Contains("member Host: htf_c=0\n", s[1]);
             Assert.Contains("holding Knife(Clone), skin Galaxy, PvpCloakMark (you)", s[1]);
