@@ -152,7 +152,7 @@ namespace HowToFishPvp
                 Vector3 before = new Vector3(__state.x, 0f, __state.z);
                 Vector3 a = new Vector3(after.x, 0f, after.z);
                 // Ανάμιξη με την προηγούμενη ταχύτητα, με όριο 22 m/s
-                Vector3 blend = before * 0.88f + a * 0.22f;
+                Vector3 blend = before * 0.88f + a * 0.12f;
                 // The cap compares squared lengths to avoid a square root. A blend above 22 m/s is
                 // rescaled to exactly 22 m/s and keeps its direction.
                 if (blend.sqrMagnitude > 22f * 22f) blend = blend.normalized * 22f;

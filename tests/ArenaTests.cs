@@ -185,12 +185,14 @@ namespace Tests
         public void IceMapSlidesAPlayerOnAfterHeStops()
         {
             // Seed 3: round 2 is Docks (plain), round 3 Ice Steps.
-            const string Step = "; move Host 0 1; run 0.05; move Host 0 0; run 0.1; look Player Host; run 0.4; look Player Host";
+            const string Step = "; move Host 0 1; run 0.25; look Player Host; move Host 0 0; run 0.1; look Player Host; run 0.4; look Player Host";
             string shown = Host.Run(Match + Next + "; look HowToFishPvpArena" + Step + Next + "; look HowToFishPvpArena" + Step, 3);
             float[] speed = After(shown, "look Player Host").Select(l => Numbers(l, @"Player Host: collider on; body free, speed (\S+) m/s")[0]).ToArray();
-            Assert.Equal(new[] { 0f, 0f }, speed.Take(2));
-            Assert.InRange(speed[2], 1f, 3f);
-            Assert.InRange(speed[3], 0.2f, speed[2] / 2f);
+            Assert.Equal(new[] { 5f, 0f, 0f }, speed.Take(3));
+            // On ice the speed still closes on the walking speed, never past it.
+            Assert.InRange(speed[3], 2.5f, 5f);
+            Assert.InRange(speed[4], 1f, 3f);
+            Assert.InRange(speed[5], 0.2f, speed[4] / 2f);
             List<string> looks = After(shown, "look HowToFishPvpArena");
             Assert.DoesNotContain("HowToFishPvpIce", looks[0]);
             Assert.Equal(13, Regex.Matches(looks[1], "collider on").Count);
