@@ -876,7 +876,7 @@ namespace HowToFishPvp
         [HarmonyPostfix]
         private static void AfterHit(Projectile __0, RaycastHit __2)
         {
-            if (__0 == null || !OwnerHoldingBoom(__0.Owner))
+            if (__0 == null || __0.Owner != Player.LocalPlayer || !OwnerHoldingBoom(__0.Owner))
             {
                 return;
             }
@@ -887,7 +887,7 @@ namespace HowToFishPvp
         [HarmonyPostfix]
         private static void AfterWater(Projectile __0)
         {
-            if (__0 == null || !OwnerHoldingBoom(__0.Owner))
+            if (__0 == null || __0.Owner != Player.LocalPlayer || !OwnerHoldingBoom(__0.Owner))
             {
                 return;
             }

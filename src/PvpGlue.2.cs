@@ -1964,15 +1964,15 @@ namespace HowToFishPvp
         }
 
         /// <summary>
-        /// Bullet impacts raise a glue request at the hit point, and AfterWater does the same at
-        /// water hits. The GlueAt debounce absorbs the overlap with the AfterShoot aim-point
-        /// request.
+        /// The local shooter's bullet impacts raise a glue request at the hit point, and AfterWater
+        /// does the same at water hits; other players report their own shots. The GlueAt debounce
+        /// absorbs the overlap with the AfterShoot aim-point request.
         /// </summary>
         [HarmonyPatch(typeof(ProjectileManager), "Hit")]
         [HarmonyPostfix]
         private static void AfterHit(Projectile __0, RaycastHit __2)
         {
-            if (__0 == null) return;
+            if (__0 == null || __0.Owner != Player.LocalPlayer) return;
             if (!OwnerHoldingGlue(__0.Owner)) return;
             Request(__2.point, __0.Owner);
         }
@@ -1981,7 +1981,7 @@ namespace HowToFishPvp
         [HarmonyPostfix]
         private static void AfterWater(Projectile __0)
         {
-            if (__0 == null) return;
+            if (__0 == null || __0.Owner != Player.LocalPlayer) return;
             if (!OwnerHoldingGlue(__0.Owner)) return;
             Request(__0.Position, __0.Owner);
         }

@@ -810,7 +810,7 @@ namespace HowToFishPvp
         [HarmonyPostfix]
         private static void AfterHit(Projectile __0, RaycastHit __2)
         {
-            if (__0 == null || !OwnerHoldingSpike(__0.Owner)) return;
+            if (__0 == null || __0.Owner != Player.LocalPlayer || !OwnerHoldingSpike(__0.Owner)) return;
             Request(__2.point, __0.Owner);
         }
 
@@ -818,7 +818,7 @@ namespace HowToFishPvp
         [HarmonyPostfix]
         private static void AfterWater(Projectile __0)
         {
-            if (__0 == null || !OwnerHoldingSpike(__0.Owner)) return;
+            if (__0 == null || __0.Owner != Player.LocalPlayer || !OwnerHoldingSpike(__0.Owner)) return;
             Request(__0.Position, __0.Owner);
         }
 

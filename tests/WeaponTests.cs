@@ -39,6 +39,11 @@ namespace Tests
             Assert.Contains("explosion: at (896.60, 2.50, 5.00) radius 5.0 by Bob, hurt Host 60\n", s[3]);
             Assert.Equal(1, Count(s[3], "by Bob"));
             Assert.StartsWith("player Host at (896.60, 2.00, 5.00) hp 40 ", Host.Line(s[3], "player Host"));
+
+            // Bob's own shot on the host: only his report explodes, not the host's copy of his bullet.
+            string[] b = Shows(Host.Run(Host.TwoPlayers + Fight + "; pickup Bob; pickup Bob; pickup Bob; aim Bob 896.6 3 5; shoot Bob; run 1"
+                + "; member " + Bob + " htf_b 896.60 2.50 5.00 1; run 2; show", 53));
+            Assert.Equal(1, Count(b[1], "by Bob"));
         }
 
         [Fact]
@@ -55,6 +60,11 @@ namespace Tests
             Assert.Equal(8, Count(s[2], "target Bob"));
             Assert.StartsWith("player Bob at (603.51, 2.00, 7.03) hp 30 ", Host.Line(s[2], "player Bob"));
             Assert.Equal(0, Count(s[3], "Sea Urchin"));
+
+            // Bob's shot on the host: one urchin, from his own report.
+            string[] b = Shows(Host.Run(Host.ThreePlayers + Fight + "; pickup Bob; pickup Bob; pickup Bob; aim Bob 596.49 3 7.03; shoot Bob; run 0.5"
+                + "; member " + Bob + " htf_f 596.49 2.00 7.03 1; run 0.5; show", 73));
+            Assert.Equal(1, Count(b[1], "item: Sea Urchin(Clone)"));
         }
 
         [Fact]
@@ -89,6 +99,12 @@ namespace Tests
             Assert.Contains("rope: (900.00, 2.85, 0.95) to (903.51, 2.85, 7.03), 14 points", s[2]);
             Assert.Contains("rope dropped for real death steam=" + Bob, s[2]);
             Assert.DoesNotContain("rope:", s[3]);
+
+            // Cid's shot at Bob on the host tags Bob from Cid's own report only.
+            string[] c = Shows(Host.Run(Host.ThreePlayers + Fight + "; pickup Cid; pickup Cid; pickup Cid; aim Cid 903.51 3 7.03; shoot Cid; run 1; show"
+                + "; member 76561190000000003 htf_u 903.51 2.85 7.03 1; run 1; show", 67));
+            Assert.DoesNotContain("gluetag", c[1]);
+            Assert.Contains("sent: [PVP] gluetag " + Bob + "\n", c[2]);
 
             string[] j = Joiner("chat Hosty: [PVP] gluerag " + Bob + " 1; chat Hosty: [PVP] glue 303.00 7.00 6.00 " + Bob + " 2.50 0; run 3.5; show; chat Hosty: [PVP] gluereset; run 2; show");
             Assert.StartsWith("player Joe at (302.89, 3.73, 6.01) hp 100 food 100, feet dangling at", Host.Line(j[1], "player Joe"));
