@@ -284,7 +284,9 @@ namespace Example
             if (canvas != null) sb.Append(" sorting order ").Append(canvas.sortingOrder);
             RawImage image = t.GetComponent<RawImage>();
             if (image != null && image.texture != null) sb.Append(" texture ").Append(image.texture.width).Append('x').Append(image.texture.height);
-            sb.Append(" at ").Append(t.position).Append('\n');
+            sb.Append(" at ").Append(t.position);
+            if (t is RectTransform rt) sb.Append(" anchored ").Append(rt.anchoredPosition.ToString("F2"));
+            sb.Append('\n');
             foreach (Transform child in t) Describe(child, depth + 1, sb);
         }
 

@@ -20,6 +20,7 @@ namespace HowToFishPvp
         internal RectTransform PvpRt;
 
         private Vector2 _layoutPos;
+        private Vector2 _placedPos;
         private int _appliedFrame = -1;
         private const float CreateDown = 8f;
         private const float BothDown = CreateDown + 8f;
@@ -51,7 +52,9 @@ namespace HowToFishPvp
             int f = Time.frameCount;
             if (_appliedFrame != f)
             {
-                _layoutPos = CreateRt.anchoredPosition;
+                // Create's own shifted position is not a new layout position.
+                if (_appliedFrame < 0 || CreateRt.anchoredPosition != _placedPos)
+                    _layoutPos = CreateRt.anchoredPosition;
                 _appliedFrame = f;
             }
             PvpRt.anchorMin = CreateRt.anchorMin;
@@ -60,7 +63,7 @@ namespace HowToFishPvp
             PvpRt.sizeDelta = CreateRt.sizeDelta;
             float h = CreateRt.rect.height;
             if (h < 8f) h = 42f;
-            CreateRt.anchoredPosition = _layoutPos + new Vector2(0f, -24f);
+            CreateRt.anchoredPosition = _placedPos = _layoutPos + new Vector2(0f, -24f);
             PvpRt.anchoredPosition = _layoutPos + new Vector2(0f, h + 2f - BothDown);
         }
     }
