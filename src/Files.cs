@@ -131,6 +131,15 @@ namespace HowToFishPvp
             StampMarks();
         }
 
+        /// <summary>
+        /// The round's combat drops are despawned, so their ids are forgotten before another item
+        /// can be given one of them.
+        /// </summary>
+        internal static void Wipe()
+        {
+            KnownIds.Clear();
+        }
+
         internal static void StampMarks()
         {
             if (KnownIds.Count == 0)

@@ -565,6 +565,9 @@ namespace HowToFishPvp
 
             if (rest.StartsWith("gluereset", StringComparison.OrdinalIgnoreCase))
             {
+                PvpBoom.Wipe();
+                PvpSpike.Wipe();
+                PvpCloak.Wipe();
                 PvpGlue.Wipe();
                 return;
             }

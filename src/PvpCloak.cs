@@ -115,6 +115,10 @@ namespace HowToFishPvp
             KnownIds.Add(id);
             StampMarks();
         }
+        internal static void Wipe()
+        {
+            KnownIds.Clear();
+        }
         internal static void HearCloak(ulong steam, bool on)
         {
             if (steam == 0) return;

@@ -1794,8 +1794,10 @@ namespace HowToFishPvp
             catch { }
 
             // The special weapon states are cleared before the items are destroyed, and clients
-            // are told to reset the glue state.
+            // are told to reset them.
+            PvpBoom.Wipe();
             PvpSpike.Wipe();
+            PvpCloak.Wipe();
             PvpGlue.Wipe();
             if (IsHost())
                 PvpSync.Send("gluereset");

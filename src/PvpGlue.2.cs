@@ -184,14 +184,15 @@ namespace HowToFishPvp
         }
 
         /// <summary>
-        /// Destroys every strand and forgets all tags, pending shots and ragdoll state on this
-        /// peer. Nothing is synced.
+        /// Destroys every strand and forgets all tags, pending shots, ragdoll state and gun ids on
+        /// this peer. Nothing is synced.
         /// </summary>
         internal static void Wipe()
         {
             for (int i = Live.Count - 1; i >= 0; i--)
                 if (Live[i] != null) UnityEngine.Object.Destroy(Live[i].gameObject);
             Live.Clear();
+            KnownIds.Clear();
             PendingVictim.Clear();
             PendingUntil.Clear();
             TagUntil.Clear();

@@ -188,6 +188,7 @@ namespace HowToFishPvp
             for (int i = LiveFish.Count - 1; i >= 0; i--)
                 Despawn(LiveFish[i]);
             LiveFish.Clear();
+            KnownIds.Clear();
         }
 
         /// <summary>
