@@ -139,7 +139,7 @@ internal static class PvpBalance
         // The first bench is offset back by half the row length so the row is centred on the
         // open-water point. With 6 benches the ends sit 2.5 spacings either side of the centre.
         Vector3 first = center - _along * ((count - 1) * 0.5f * spacing);
-        Quaternion rot = Quaternion.LookRotation(_along);
+        Quaternion rot = Quaternion.LookRotation(_along) * Quaternion.Euler(0f, 90f, 0f);
         for (int i = 0; i < count; i++)
             _pads.Add(MakeBench(first + _along * (i * spacing), rot));
 
