@@ -295,7 +295,7 @@ namespace HowToFishPvp
                 Renderer r = rends[i];
                 if (r == null) continue;
                 Material[] orig = r.sharedMaterials;
-                _waterPaint.Add(new WaterPaint { Rend = r, Mats = orig });
+                _waterPaint.Add(new WaterPaint { Rend = r, Mats = orig, Enabled = r.enabled });
                 int count = orig != null ? orig.Length : 0;
                 if (count == 0) continue;
                 Material[] mats = new Material[count];
@@ -575,7 +575,7 @@ namespace HowToFishPvp
                 for (int i = 0; i < all.Length; i++)
                 {
                     Light l = all[i];
-                    if (l == null) continue;
+                    if (l == null || l.transform.IsChildOf(_root.transform)) continue;
                     _lights.Add(new LightBackup { Light = l, Color = l.color, Intensity = l.intensity });
                     // Directional light is tinted blue and capped at 0.12 intensity. Every other
                     // light keeps its colour at a quarter of its intensity. The original values of
@@ -673,6 +673,7 @@ namespace HowToFishPvp
                 {
                     _waterPaint[i].Rend.sharedMaterials = _waterPaint[i].Mats;
                     _waterPaint[i].Rend.SetPropertyBlock(null);
+                    _waterPaint[i].Rend.enabled = _waterPaint[i].Enabled;
                 }
             _waterPaint.Clear();
             for (int i = 0; i < _ownedMats.Count; i++) if (_ownedMats[i] != null) Object.Destroy(_ownedMats[i]);
@@ -797,6 +798,7 @@ namespace HowToFishPvp
         {
             public Renderer Rend;
             public Material[] Mats;
+            public bool Enabled;
         }
 
         private struct SkyBackup
