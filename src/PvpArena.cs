@@ -80,6 +80,8 @@ namespace HowToFishPvp
         private static readonly List<ColSave> _colSaves = new List<ColSave>();
         private static readonly List<ColArrSave> _colArrSaves = new List<ColArrSave>();
         private static readonly List<Material> _snowMats = new List<Material>();
+        /// <summary>The rock meshes made for the arena's pads, destroyed with it.</summary>
+        private static readonly List<Mesh> _forms = new List<Mesh>();
         /// <summary>
         /// Colliders given the ice physics material, with their previous material.
         /// </summary>
@@ -795,6 +797,9 @@ namespace HowToFishPvp
                 _root.SetActive(false);
                 UnityEngine.Object.Destroy(_root);
             }
+            for (int i = 0; i < _forms.Count; i++)
+                UnityEngine.Object.Destroy(_forms[i]);
+            _forms.Clear();
 
             _root = null;
             _built = ArenaMap.None;
@@ -1939,6 +1944,7 @@ namespace HowToFishPvp
             // _propI doubles as the shape seed. Pads created in the same order get the same shapes
             // on every machine.
             mf.sharedMesh = MakeForm(size, _propI++);
+            _forms.Add(mf.sharedMesh);
             MeshRenderer mr;
             mr = v.AddComponent<MeshRenderer>();
             mr.enabled = true;

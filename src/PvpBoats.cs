@@ -295,8 +295,14 @@ namespace HowToFishPvp
             catch { }
 
             // Destroyed boats compare equal to null in Unity, so this drops boats that were
-            // despawned elsewhere.
-            _fight.RemoveAll(delegate(Boat b) { return b == null; });
+            // despawned elsewhere, each with its slot so the later boats keep theirs.
+            for (int i = _fight.Count - 1; i >= 0; i--)
+            {
+                if (_fight[i] != null)
+                    continue;
+                _fight.RemoveAt(i);
+                if (i < _slotPos.Count) { _slotPos.RemoveAt(i); _slotRot.RemoveAt(i); }
+            }
             for (int i = 0; i < _fight.Count; i++)
             {
                 Boat boat = _fight[i];

@@ -40,7 +40,7 @@ namespace HowToFishPvp
         static Vector3 _localBody;
         static float _reach;
         static GrabView _mine;
-        static float _nextRpc;
+        static readonly Dictionary<ulong, float> _nextRpc = new Dictionary<ulong, float>();
         static float _nextSend;
         static bool _toldHost;
         static ulong _remoteSid;
@@ -389,8 +389,9 @@ namespace HowToFishPvp
             else if (victim.Transform != null)
                 victim.Transform.position = next;
 
-            if (!IsHost() || Time.unscaledTime < _nextRpc) return;
-            _nextRpc = Time.unscaledTime + 0.07f;
+            float due;
+            if (!IsHost() || (_nextRpc.TryGetValue(Sid(victim), out due) && Time.unscaledTime < due)) return;
+            _nextRpc[Sid(victim)] = Time.unscaledTime + 0.07f;
             float yaw = Yaw(victim);
             try { victim.LocalTeleport(next, yaw, true); } catch { }
             Server s = Server.Instance;
