@@ -389,9 +389,10 @@ namespace HowToFishPvp
             else if (victim.Transform != null)
                 victim.Transform.position = next;
 
+            ulong sid = Sid(victim);
             float due;
-            if (!IsHost() || (_nextRpc.TryGetValue(Sid(victim), out due) && Time.unscaledTime < due)) return;
-            _nextRpc[Sid(victim)] = Time.unscaledTime + 0.07f;
+            if (!IsHost() || (_nextRpc.TryGetValue(sid, out due) && Time.unscaledTime < due)) return;
+            _nextRpc[sid] = Time.unscaledTime + 0.07f;
             float yaw = Yaw(victim);
             try { victim.LocalTeleport(next, yaw, true); } catch { }
             Server s = Server.Instance;

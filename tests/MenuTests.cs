@@ -11,15 +11,15 @@ namespace Tests
         [Fact]
         public void PvpModeButtonSitsBesideCreate()
         {
-            string tree = Host.Run("run 1; tree Buttons");
+            string tree = Host.Run("run 0.1; tree Buttons; run 1; tree Buttons");
             Assert.Contains("  CreateServerButton (Button, Image)", tree);
             Assert.Contains("    Text (TextMeshProUGUI) \"Create\"", tree);
             Assert.Contains("  HowToFishPvpModeButton (Button, Image, LayoutElement, PvpHostButtons, PvpButtonLabel)", tree);
             Assert.Contains("    Text (TextMeshProUGUI) \"PVP MODE\"", tree);
             // Create steps down and PVP MODE sits above it, and each frame puts them back there.
-            foreach (string frame in Host.Run("run 0.1; tree Buttons; run 1; tree Buttons").Split("> tree Buttons"))
+            string[] frames = tree.Split("> tree Buttons");
+            foreach (string frame in new[] { frames[1], frames[2] })
             {
-                if (!frame.Contains("CreateServerButton")) continue;
                 Assert.Contains("CreateServerButton (Button, Image) at (0.00, 0.00, 0.00) anchored (0.00, -24.00)", frame);
                 Assert.Contains("PvpButtonLabel) at (0.00, 0.00, 0.00) anchored (0.00, 86.00)", frame);
             }
