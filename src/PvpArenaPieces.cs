@@ -37,8 +37,8 @@ namespace HowToFishPvp
         public Vector3 LocalA, LocalB;
         public float Phase, Period = 5f;
         /// <summary>
-        /// Ακτίνα (m) κυκλικής τροχιάς γύρω από το LocalA.
-        /// Αν η Radius είναι ≈ 0, το Pad ταλαντώνεται μεταξύ A-B.
+        /// Radius (m) of a circular orbit around LocalA.
+        /// If Radius is ≈ 0, the pad swings between A and B.
         /// </summary>
         public float Radius;
         private Rigidbody _rb;
@@ -68,7 +68,7 @@ namespace HowToFishPvp
         }
     }
 
-    // Pad που πέφτει λίγο αφού πατηθεί από παίκτη
+    // A pad that falls shortly after a player steps on it
     internal sealed class PvpFallPad : MonoBehaviour
     {
         public float Delay = 0.55f;
@@ -91,7 +91,7 @@ namespace HowToFishPvp
         private void TryArm(Collider col)
         {
             if (_armed || col == null) return;
-            // Όχι κατά την αρχική περίοδο προστασίας
+            // Not during the initial protection period
             if (Time.time < PvpSession.ProtectUntil) return;
             if (col.GetComponentInParent<Player>() == null) return;
             _armed = true;
@@ -121,7 +121,7 @@ namespace HowToFishPvp
         }
     }
 
-    /// <summary>Φυσική σε πάγο: μετά την κίνηση, η οριζόντια ταχύτητα κρατά μέρος της προηγούμενης, ώστε ο παίκτης να γλιστρά.</summary>
+    /// <summary>Ice physics: after the move, the horizontal velocity keeps part of the previous one, so the player slides.</summary>
     [HarmonyPatch]
     internal static class PvpIceSlip
     {
@@ -151,7 +151,7 @@ namespace HowToFishPvp
                 Vector3 after = (Vector3)CurVel.GetValue(__instance);
                 Vector3 before = new Vector3(__state.x, 0f, __state.z);
                 Vector3 a = new Vector3(after.x, 0f, after.z);
-                // Ανάμιξη με την προηγούμενη ταχύτητα, με όριο 22 m/s
+                // Blend with the previous velocity, capped at 22 m/s
                 Vector3 blend = before * 0.88f + a * 0.12f;
                 // The cap compares squared lengths to avoid a square root. A blend above 22 m/s is
                 // rescaled to exactly 22 m/s and keeps its direction.
