@@ -240,11 +240,11 @@ namespace HowToFishPvp
                     if (sf.Length >= 5 && int.TryParse(sf[4], out bal))
                         PvpSession.BalanceRound = bal;
                     // Match length + clock, so joiners agree with the host.
-                    int want;
+                    int rounds;
                     // Round count and round seconds are taken only when positive, so a zero or
                     // missing value keeps the local setting.
-                    if (sf.Length >= 9 && int.TryParse(sf[8], out want) && want > 0)
-                        PvpSession.RoundCount = want;
+                    if (sf.Length >= 9 && int.TryParse(sf[8], out rounds) && rounds > 0)
+                        PvpSession.RoundCount = rounds;
                     int clock;
                     if (sf.Length >= 10 && int.TryParse(sf[9], out clock) && clock > 0)
                         PvpSession.RoundSeconds = clock;
@@ -394,14 +394,14 @@ namespace HowToFishPvp
                 try { m = SteamMatchmaking.GetLobbyMemberByIndex(lobby, i); }
                 catch { continue; }
                 if (m == me) continue;
-                string v;
+                string grab;
                 string arms;
                 string boom;
                 string spike;
                 string glue;
                 try
                 {
-                    v = SteamMatchmaking.GetLobbyMemberData(lobby, m, KeyGrab);
+                    grab = SteamMatchmaking.GetLobbyMemberData(lobby, m, KeyGrab);
                     arms = SteamMatchmaking.GetLobbyMemberData(lobby, m, KeyArms);
                     boom = SteamMatchmaking.GetLobbyMemberData(lobby, m, KeyBoom);
                     spike = SteamMatchmaking.GetLobbyMemberData(lobby, m, KeySpike);
@@ -411,7 +411,7 @@ namespace HowToFishPvp
                 // Member data is given the same "a " and "g " prefixes a chat line would carry, so
                 // one parser handles both routes.
                 if (!string.IsNullOrEmpty(arms)) PvpGrab.Hear("a " + arms);
-                if (!string.IsNullOrEmpty(v)) PvpGrab.HostHear("g " + v);
+                if (!string.IsNullOrEmpty(grab)) PvpGrab.HostHear("g " + grab);
                 if (!string.IsNullOrEmpty(boom)) PvpBoom.HearFrom(m.m_SteamID, boom);
                 if (!string.IsNullOrEmpty(spike)) PvpSpike.HearFrom(m.m_SteamID, spike);
                 if (!string.IsNullOrEmpty(glue)) PvpGlue.HearFrom(m.m_SteamID, glue);
@@ -496,10 +496,10 @@ namespace HowToFishPvp
                 return;
             }
 
-            int were = rest.IndexOf(" wins round ", StringComparison.OrdinalIgnoreCase);
-            if (were > 0)
+            int winsAt = rest.IndexOf(" wins round ", StringComparison.OrdinalIgnoreCase);
+            if (winsAt > 0)
             {
-                AwardByName(rest.Substring(0, were));
+                AwardByName(rest.Substring(0, winsAt));
                 PvpSession.Phase = PvpPhase.RoundOver;
                 PvpSession.CountdownDisplay = -1;
                 return;
@@ -507,35 +507,35 @@ namespace HowToFishPvp
 
             if (rest.StartsWith("boomgun ", StringComparison.OrdinalIgnoreCase))
             {
-                int gon;
+                int gunId;
                 // The offset equals the length of "boomgun ", so the rest is the gun id; the same
                 // rule applies to the spike, knife and glue prefixes below.
-                if (int.TryParse(rest.Substring(8).Trim(), out gon))
-                    PvpBoom.HearGunId(gon);
+                if (int.TryParse(rest.Substring(8).Trim(), out gunId))
+                    PvpBoom.HearGunId(gunId);
                 return;
             }
 
             if (rest.StartsWith("spikegun ", StringComparison.OrdinalIgnoreCase))
             {
-                int son;
-                if (int.TryParse(rest.Substring(9).Trim(), out son))
-                    PvpSpike.HearGunId(son);
+                int gunId;
+                if (int.TryParse(rest.Substring(9).Trim(), out gunId))
+                    PvpSpike.HearGunId(gunId);
                 return;
             }
 
             if (rest.StartsWith("knifegun ", StringComparison.OrdinalIgnoreCase))
             {
-                int kon;
-                if (int.TryParse(rest.Substring(9).Trim(), out kon))
-                    PvpCloak.HearGunId(kon);
+                int gunId;
+                if (int.TryParse(rest.Substring(9).Trim(), out gunId))
+                    PvpCloak.HearGunId(gunId);
                 return;
             }
 
             if (rest.StartsWith("gluegun ", StringComparison.OrdinalIgnoreCase))
             {
-                int gno;
-                if (int.TryParse(rest.Substring(8).Trim(), out gno))
-                    PvpGlue.HearGunId(gno);
+                int gunId;
+                if (int.TryParse(rest.Substring(8).Trim(), out gunId))
+                    PvpGlue.HearGunId(gunId);
                 return;
             }
 
@@ -574,9 +574,9 @@ namespace HowToFishPvp
 
             if (rest.StartsWith("gluetag ", StringComparison.OrdinalIgnoreCase))
             {
-                ulong gts;
-                if (ulong.TryParse(rest.Substring(8).Trim(), out gts))
-                    PvpGlue.HearTag(gts);
+                ulong steam;
+                if (ulong.TryParse(rest.Substring(8).Trim(), out steam))
+                    PvpGlue.HearTag(steam);
                 return;
             }
 
@@ -584,20 +584,20 @@ namespace HowToFishPvp
             {
                 string[] vv = rest.Substring(5).Trim().Split(' ');
                 float x, y, z;
-                ulong m;
+                ulong victimSteam;
                 if (vv.Length >= 4
                     && float.TryParse(vv[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
                     && float.TryParse(vv[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y)
                     && float.TryParse(vv[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z)
-                    && ulong.TryParse(vv[3], out m))
+                    && ulong.TryParse(vv[3], out victimSteam))
                 {
-                    float up = 0f;
-                    ulong fp = 0;
+                    float restLen = 0f;
+                    ulong otherSteam = 0;
                     // The fifth and sixth words are optional; if absent or unparsable, they stay
                     // 0.
-                    if (vv.Length >= 5) float.TryParse(vv[4], NumberStyles.Float, CultureInfo.InvariantCulture, out up);
-                    if (vv.Length >= 6) ulong.TryParse(vv[5], out fp);
-                    PvpGlue.HearRope(new Vector3(x, y, z), m, up, fp);
+                    if (vv.Length >= 5) float.TryParse(vv[4], NumberStyles.Float, CultureInfo.InvariantCulture, out restLen);
+                    if (vv.Length >= 6) ulong.TryParse(vv[5], out otherSteam);
+                    PvpGlue.HearRope(new Vector3(x, y, z), victimSteam, restLen, otherSteam);
                 }
                 return;
             }
@@ -799,7 +799,8 @@ namespace HowToFishPvp
         static bool BlockItemShop()
         {
             // Harmony prefixes return false to skip the original method; every blocker here lets
-            // the call through only when not queued.
+            // the call through only when not queued, except that the boat blocker also lets it
+            // through during a boat round.
             return !PvpSession.Queued;
         }
 

@@ -84,8 +84,7 @@ namespace HowToFishPvp
             server.Spawn(spawned.gameObject);
             spawned.transform.position = pos;
             RegisterSpawned(spawned);
-            SlowDrop slow = spawned.gameObject.AddComponent<SlowDrop>();
-            slow.HoldPos = pos;
+            spawned.gameObject.AddComponent<SlowDrop>().HoldPos = pos;
             KickDown(spawned);
             Debug.Log("[HowToFishPvp] dropped boom pistol at " + pos.ToString());
         }
@@ -403,8 +402,7 @@ namespace HowToFishPvp
                 {
                     return false;
                 }
-                int score = SkinScore(skins[idx].Name);
-                return score >= 80;
+                return SkinScore(skins[idx].Name) >= 80;
             }
             catch
             {

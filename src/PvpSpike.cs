@@ -12,8 +12,8 @@ using FishNet.Object;
 namespace HowToFishPvp
 {
     /// <summary>
-    /// M4 are dressed as a cool skin + a red dot. Water/ground/always shots spawn sea urchins.
-    /// All shot types direct-negotiate: work for the host and every member.
+    /// M4 are dressed as a cool skin + a red dot. Every shot spawns sea urchins, where it hits or
+    /// lands in water; the host spawns them directly, every member publishes the shot for the host.
     /// </summary>
     [HarmonyPatch]
     internal static class PvpSpike
@@ -68,15 +68,15 @@ namespace HowToFishPvp
                 UnityEngine.Random.Range(0f, 360f));
             // Position is written before and after Spawn so the rifle starts at pos, 11 to 16
             // units above the host.
-            Item onBody = UnityEngine.Object.Instantiate(prefab, pos, rot);
-            if (onBody == null) return;
-            onBody.transform.SetParent(null, true);
-            onBody.transform.position = pos;
-            server.Spawn(onBody.gameObject);
-            onBody.transform.position = pos;
-            RegisterSpawned(onBody);
-            onBody.gameObject.AddComponent<SlowDrop>().HoldPos = pos;
-            KickDown(onBody);
+            Item spawned = UnityEngine.Object.Instantiate(prefab, pos, rot);
+            if (spawned == null) return;
+            spawned.transform.SetParent(null, true);
+            spawned.transform.position = pos;
+            server.Spawn(spawned.gameObject);
+            spawned.transform.position = pos;
+            RegisterSpawned(spawned);
+            spawned.gameObject.AddComponent<SlowDrop>().HoldPos = pos;
+            KickDown(spawned);
             Debug.Log("[HowToFishPvp] dropped spike m4 at " + pos.ToString());
         }
 
@@ -176,10 +176,9 @@ namespace HowToFishPvp
         internal static void SetMemberShot(Vector3 pos)
         {
             _seq++;
-            string data = pos.x.ToString("F2", CultureInfo.InvariantCulture) + " " +
-                          pos.y.ToString("F2", CultureInfo.InvariantCulture) + " " +
-                          pos.z.ToString("F2", CultureInfo.InvariantCulture) + " " + _seq;
-            PvpSync.SetMemberSpike(data);
+            PvpSync.SetMemberSpike(pos.x.ToString("F2", CultureInfo.InvariantCulture) + " " +
+                                   pos.y.ToString("F2", CultureInfo.InvariantCulture) + " " +
+                                   pos.z.ToString("F2", CultureInfo.InvariantCulture) + " " + _seq);
         }
 
         internal static void Wipe()
@@ -453,8 +452,8 @@ namespace HowToFishPvp
         /// <summary>Higher = prefer.</summary>
         private static int SkinScore(string name)
         {
-            // The first matching word wins, so "gold tiger" scores 84. Unlike NameOf, this keeps
-            // spaces, which "blue fade" needs. Plain "blue" must match the whole name.
+            // The first matching check below wins, so "gold tiger" scores 84. Unlike NameOf, this
+            // keeps spaces, which "blue fade" needs. Plain "blue" must match the whole name.
             if (string.IsNullOrEmpty(name)) return 0;
             string n = name.ToLowerInvariant().Trim();
             if (n.IndexOf("diamond") >= 0) return 100;
@@ -787,12 +786,12 @@ namespace HowToFishPvp
             catch { }
             if (cam == null) return Vector3.zero;
 
-            int layer = -1;
-            try { layer = (int)GameInfo.ProjectileHitLayer; }
+            int mask = -1;
+            try { mask = (int)GameInfo.ProjectileHitLayer; }
             catch { }
 
             RaycastHit hit;
-            if (Physics.Raycast(cam.position, cam.forward, out hit, 250f, layer))
+            if (Physics.Raycast(cam.position, cam.forward, out hit, 250f, mask))
                 return hit.point;
             return cam.position + cam.forward * 80f;
         }
