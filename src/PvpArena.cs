@@ -43,7 +43,7 @@ namespace HowToFishPvp
         /// Materials built by MakeLit, keyed by texture, wood flag and size, so pads of the same
         /// size share one material.
         /// </summary>
-        private static readonly Dictionary<int, Material> _clones = new Dictionary<int, Material>();
+        private static readonly Dictionary<int, Material> _litMats = new Dictionary<int, Material>();
         /// <summary>
         /// One entry per renderer repainted for snow. It holds the original and painted arrays so
         /// the island can be put back exactly.
@@ -243,20 +243,18 @@ namespace HowToFishPvp
             noneAt = row.IndexOf(ArenaMap.None);
             if (noneAt > 0)
             {
-                ArenaMap lead0;
-                lead0 = row[0];
+                ArenaMap first;
+                first = row[0];
                 row[0] = row[noneAt];
-                row[noneAt] = lead0;
+                row[noneAt] = first;
             }
 
             // Second shuffle over indexes 1..end only, so slot 0 stays put. rng.Next(1, i + 1)
             // picks from 1 through i.
             for (i = row.Count - 1; i >= 2; i--)
             {
-                int lo;
-                lo = 1;
                 int j;
-                j = rng.Next(lo, i + 1);
+                j = rng.Next(1, i + 1);
                 ArenaMap swap;
                 swap = row[i];
                 row[i] = row[j];
@@ -279,10 +277,10 @@ namespace HowToFishPvp
                     continue;
                 }
 
-                ArenaMap bridgeFirst;
-                bridgeFirst = _plan[1];
+                ArenaMap displaced;
+                displaced = _plan[1];
                 _plan[1] = _plan[bi];
-                _plan[bi] = bridgeFirst;
+                _plan[bi] = displaced;
                 break;
             }
 
@@ -303,39 +301,39 @@ namespace HowToFishPvp
 
             // Two passes because fixing one conflict can expose another. The last
             // resort clears a map rather than letting a banned repeat through.
-            for (int pass = 1; pass < _plan.Length; pass++)
+            for (int slot = 1; slot < _plan.Length; slot++)
             {
                 // Round 0 is never checked as the offender, because it has no earlier rounds to
                 // repeat.
-                if (_plan[pass] == ArenaMap.None || !MapCooldownConflict(pass))
+                if (_plan[slot] == ArenaMap.None || !MapCooldownConflict(slot))
                 {
                     continue;
                 }
 
-                if (TrySwapForCooldown(pass, rng))
+                if (TrySwapForCooldown(slot, rng))
                 {
                     continue;
                 }
 
                 // No legal swap exists, so this round gets no arena rather than a repeat.
-                _plan[pass] = ArenaMap.None;
+                _plan[slot] = ArenaMap.None;
             }
 
             // Second pass. A swap in the first pass can put a conflicting map into a later slot
             // that was already checked.
-            for (int pass = 1; pass < _plan.Length; pass++)
+            for (int slot = 1; slot < _plan.Length; slot++)
             {
-                if (_plan[pass] == ArenaMap.None || !MapCooldownConflict(pass))
+                if (_plan[slot] == ArenaMap.None || !MapCooldownConflict(slot))
                 {
                     continue;
                 }
 
-                if (TrySwapForCooldown(pass, rng))
+                if (TrySwapForCooldown(slot, rng))
                 {
                     continue;
                 }
 
-                _plan[pass] = ArenaMap.None;
+                _plan[slot] = ArenaMap.None;
             }
         }
 
@@ -681,9 +679,9 @@ namespace HowToFishPvp
                 // heading and the default yaw is kept.
                 if (face.sqrMagnitude > 0.01f)
                 {
-                    // Atan2(x, z) gives the heading from +Z in radians. 57.29578 converts it to
-                    // degrees for a Y rotation.
-                    yaw = Mathf.Atan2(face.x, face.z) * 57.29578f;
+                    // Atan2(x, z) gives the heading from +Z in radians. Mathf.Rad2Deg converts it
+                    // to degrees for a Y rotation.
+                    yaw = Mathf.Atan2(face.x, face.z) * Mathf.Rad2Deg;
                 }
             }
 
@@ -726,7 +724,7 @@ namespace HowToFishPvp
             // layer.
             if (mask == 0)
             {
-                mask = ~4;
+                mask = Physics.DefaultRaycastLayers;
             }
 
             if (cols != null && cols.Length > 0)
@@ -746,14 +744,14 @@ namespace HowToFishPvp
                     b = col.bounds;
                     Vector3 origin;
                     origin = new Vector3(UnityEngine.Random.Range(b.min.x, b.max.x), b.max.y + 2.4f, UnityEngine.Random.Range(b.min.z, b.max.z));
-                    RaycastHit hit0;
-                    if (Physics.Raycast(origin, Vector3.down, out hit0, 10f, mask, QueryTriggerInteraction.Ignore))
+                    RaycastHit hit;
+                    if (Physics.Raycast(origin, Vector3.down, out hit, 10f, mask, QueryTriggerInteraction.Ignore))
                     {
                         // The hit must belong to the arena. Rays that pass the pad and reach
                         // something else are rejected.
-                        if (hit0.transform != null && hit0.transform.IsChildOf(_root.transform))
+                        if (hit.transform != null && hit.transform.IsChildOf(_root.transform))
                         {
-                            pos = hit0.point;
+                            pos = hit.point;
                             return true;
                         }
                     }
@@ -1530,12 +1528,10 @@ namespace HowToFishPvp
             float top;
             // Top of the deck: 0.62 + 0.25 = 0.87. The marks sit at the four corner squares.
             top = deckY + thick * 0.5f;
-            float half;
-            half = side;
-            Mark(new Vector3(-half, top, -half));
-            Mark(new Vector3(-half, top, half));
-            Mark(new Vector3(half, top, -half));
-            Mark(new Vector3(half, top, half));
+            Mark(new Vector3(-side, top, -side));
+            Mark(new Vector3(-side, top, side));
+            Mark(new Vector3(side, top, -side));
+            Mark(new Vector3(side, top, side));
             Debug.Log("[HowToFishPvp] Ocean docks mesh=" + (mesh != null ? mesh.name : "wood box") + " hole=" + hole);
         }
 
@@ -1636,7 +1632,8 @@ namespace HowToFishPvp
 
         /// <summary>
         /// Chooses the best plank mesh among loaded MeshFilters and their materials, ranked by
-        /// PlankRank where lower is better. It returns null when nothing ranks below 99.
+        /// PlankRank where lower is better. It leaves mesh and mats null when nothing ranks
+        /// below 99.
         /// </summary>
         private static void FindPlankAsset(out Mesh mesh, out Material[] mats)
         {
@@ -2037,17 +2034,17 @@ namespace HowToFishPvp
                 // Angles are spread evenly around the ring and then jittered by up to ±0.2
                 // radians.
                 a = i / (float) n * Mathf.PI * 2f + ((float) rng.NextDouble() - 0.5f) * 0.4f;
-                float rk;
-                rk = 0.72f + (float) rng.NextDouble() * 0.36f;
-                float rd;
-                rd = 0.42f + (float) rng.NextDouble() * 0.28f;
+                float topScale;
+                topScale = 0.72f + (float) rng.NextDouble() * 0.36f;
+                float lowScale;
+                lowScale = 0.42f + (float) rng.NextDouble() * 0.28f;
                 if (slim)
                 {
-                    rd *= 0.7f;
+                    lowScale *= 0.7f;
                 }
 
-                ring[i] = new Vector3(Mathf.Cos(a) * hx * rk, hy, Mathf.Sin(a) * hz * rk);
-                low[i] = new Vector3(Mathf.Cos(a) * hx * rd, -hy, Mathf.Sin(a) * hz * rd);
+                ring[i] = new Vector3(Mathf.Cos(a) * hx * topScale, hy, Mathf.Sin(a) * hz * topScale);
+                low[i] = new Vector3(Mathf.Cos(a) * hx * lowScale, -hy, Mathf.Sin(a) * hz * lowScale);
             }
 
             Vector3 topHub;
@@ -2263,7 +2260,7 @@ namespace HowToFishPvp
         }
 
         /// <summary>
-        /// Divides one axis by the other, using 1 when the divisor is 0.
+        /// Divides a by b axis by axis, using 1 where b's axis is 0.
         /// </summary>
         private static Vector3 DivScale(Vector3 a, Vector3 b)
         {
@@ -2302,7 +2299,7 @@ namespace HowToFishPvp
         }
 
         /// <summary>
-        /// Approximate bounds of dest's mesh children in its local space. Only local position and
+        /// Approximate bounds of go's mesh children in its local space. Only local position and
         /// scale are used, not rotation. With no meshes it gives a unit box.
         /// </summary>
         private static Bounds LocalBounds(GameObject go)
@@ -2400,9 +2397,7 @@ namespace HowToFishPvp
             _surfI = 0;
             HashSet<int> seen;
             seen = new HashSet<int>();
-            Renderer[] rends;
-            rends = UnityEngine.Object.FindObjectsOfType<Renderer>();
-            CollectFromRenderers(rends, seen);
+            CollectFromRenderers(UnityEngine.Object.FindObjectsOfType<Renderer>(), seen);
             // Renderer scans can come up short. Named textures are a fallback so the
             // map still has local-looking ground.
             if (_stoneTex.Count == 0 || _woodTex.Count == 0)
@@ -2472,10 +2467,8 @@ namespace HowToFishPvp
                         continue;
                     }
 
-                    Bounds b;
-                    b = mf.sharedMesh.bounds;
                     Vector3 sz;
-                    sz = b.size;
+                    sz = mf.sharedMesh.bounds.size;
                     float longest;
                     longest = Mathf.Max(sz.x, Mathf.Max(sz.y, sz.z));
                     // Meshes whose longest side is under 0.25 or over 18 are skipped, as too small
@@ -2531,10 +2524,8 @@ namespace HowToFishPvp
                                 continue;
                             }
 
-                            Bounds b;
-                            b = m.bounds;
                             Vector3 sz;
-                            sz = b.size;
+                            sz = m.bounds.size;
                             float longest;
                             longest = Mathf.Max(sz.x, Mathf.Max(sz.y, sz.z));
                             if (longest < 0.25f || longest > 18f)
@@ -2649,9 +2640,9 @@ namespace HowToFishPvp
                     continue;
                 }
 
-                string obj;
-                obj = r.gameObject.name.ToLowerInvariant();
-                if (SkipName(obj))
+                string objName;
+                objName = r.gameObject.name.ToLowerInvariant();
+                if (SkipName(objName))
                 {
                     continue;
                 }
@@ -2660,7 +2651,7 @@ namespace HowToFishPvp
                 mats = r.sharedMaterials;
                 for (int j = 0; j < mats.Length; j++)
                 {
-                    ConsiderMat(mats[j], obj, seen);
+                    ConsiderMat(mats[j], objName, seen);
                 }
             }
         }
@@ -2721,7 +2712,7 @@ namespace HowToFishPvp
             }
         }
 
-        private static void ConsiderMat(Material src, string obj, HashSet<int> seen)
+        private static void ConsiderMat(Material src, string objName, HashSet<int> seen)
         {
             if (src == null)
             {
@@ -2731,7 +2722,7 @@ namespace HowToFishPvp
             string n;
             // Material name, object name and shader name are matched together, so any one of them
             // can exclude or classify the texture.
-            n = ((src.name + " " + obj + " " + (src.shader != null ? src.shader.name : ""))).ToLowerInvariant();
+            n = ((src.name + " " + objName + " " + (src.shader != null ? src.shader.name : ""))).ToLowerInvariant();
             if (SkipName(n) || IsLutName(n))
             {
                 return;
@@ -2806,8 +2797,8 @@ namespace HowToFishPvp
         }
 
         /// <summary>
-        /// Only 2D textures at least 64 on each side. The two strip checks below only matter for
-        /// sizes that already passed that minimum.
+        /// Only 2D textures at least 64 on each side. The two strip checks below can never trigger,
+        /// because any side of 32 or less has already failed that minimum.
         /// </summary>
         private static bool UsableAlbedo(Texture tex)
         {
@@ -2932,7 +2923,7 @@ namespace HowToFishPvp
             // texture and size always returns the same material.
             key = (tex != null ? tex.GetInstanceID() : 0) ^ (wood ? 1 : 0) ^ (((int) (size.x * 10f)) << 8) ^ (((int) (size.z * 10f)) << 16);
             Material cached;
-            if (_clones.TryGetValue(key, out cached) && cached != null)
+            if (_litMats.TryGetValue(key, out cached) && cached != null)
             {
                 return cached;
             }
@@ -3026,7 +3017,7 @@ namespace HowToFishPvp
                 m.SetTextureScale("_MainTex", new Vector2(tx, ty));
             }
 
-            _clones[key] = m;
+            _litMats[key] = m;
             return m;
         }
 
@@ -3078,8 +3069,8 @@ namespace HowToFishPvp
             Transform waterXf;
             waterXf = MainWater();
             IceMat(false);
-            HashSet<int> seenA;
-            seenA = new HashSet<int>();
+            HashSet<int> seen;
+            seen = new HashSet<int>();
             List<Renderer> list;
             list = new List<Renderer>();
             try
@@ -3094,7 +3085,7 @@ namespace HowToFishPvp
                     {
                         for (int q = 0; q < nested.Length; q++)
                         {
-                            AddSnowRend(nested[q], list, seenA);
+                            AddSnowRend(nested[q], list, seen);
                         }
                     }
                 }
@@ -3110,7 +3101,7 @@ namespace HowToFishPvp
             {
                 for (int i = 0; i < rends.Length; i++)
                 {
-                    AddSnowRend(rends[i], list, seenA);
+                    AddSnowRend(rends[i], list, seen);
                 }
             }
 
@@ -3189,17 +3180,17 @@ namespace HowToFishPvp
                     windLeaf = !windDeco && sn.IndexOf("windydefault") >= 0;
                     bool grass;
                     grass = windDeco || wholeGreen || HitAny(mn, GrassKeys) || GreenMat(orig[m]);
-                    bool wl;
+                    bool keepOwn;
                     // Wooden builds keep their real materials unless the material is green or
                     // named as ground.
-                    wl = !grass && !windLeaf && !GreenMat(orig[m])
+                    keepOwn = !grass && !windLeaf && !GreenMat(orig[m])
                         && (HitAny(mn, WoodKeys) || wood) && !HitAny(mn, GroundKeys);
                     if (grass || windLeaf)
                     {
                         paint[m] = SnowClone(orig[m], windLeaf);
                         changed = true;
                     }
-                    else if (wl)
+                    else if (keepOwn)
                     {
                         paint[m] = orig[m];
                         if (_keptLog.Count < 40)
@@ -3264,8 +3255,8 @@ namespace HowToFishPvp
                 return;
             }
 
-            HashSet<int> seenB;
-            seenB = new HashSet<int>();
+            HashSet<int> seen;
+            seen = new HashSet<int>();
             List<Renderer> list;
             list = new List<Renderer>();
             Renderer[] rends;
@@ -3277,7 +3268,7 @@ namespace HowToFishPvp
 
             for (int i = 0; i < rends.Length; i++)
             {
-                AddSnowRend(rends[i], list, seenB);
+                AddSnowRend(rends[i], list, seen);
             }
 
             ApplySnow(list, MainWater());
@@ -3417,9 +3408,7 @@ namespace HowToFishPvp
                 return;
             }
 
-            int id;
-            id = r.GetInstanceID();
-            if (!seen.Add(id))
+            if (!seen.Add(r.GetInstanceID()))
             {
                 return;
             }
@@ -3777,7 +3766,8 @@ namespace HowToFishPvp
             }
         }
 
-        /// <summary>Force every green colour and texture in the deco materials white.</summary>
+        /// <summary>Whiten every colour property of the deco materials and swap their albedo-like
+        /// textures for the snow tile.</summary>
         private static void BleachDecorations()
         {
             Type t;
@@ -4117,8 +4107,9 @@ namespace HowToFishPvp
             }
         }
 
-        /// <summary>Real wind/leaf material with only its colour bleached, so the
-        /// original shader still animates the plant.</summary>
+        /// <summary>Real wind/leaf material with only its colour bleached and its albedo-like
+        /// textures swapped for the snow tile, so the original shader still animates the
+        /// plant.</summary>
         private static Material SnowClone(Material src, bool leaf)
         {
             if (src == null)
@@ -4202,9 +4193,7 @@ namespace HowToFishPvp
                             continue;
                         }
 
-                        Texture old;
-                        old = m.GetTexture(pn);
-                        if (old != null)
+                        if (m.GetTexture(pn) != null)
                         {
                             swap.Add(pn);
                         }
@@ -5122,7 +5111,7 @@ namespace HowToFishPvp
 
             if (mask == 0)
             {
-                mask = ~4;
+                mask = Physics.DefaultRaycastLayers;
             }
 
             Vector3[] dirs;
