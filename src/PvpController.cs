@@ -78,7 +78,7 @@ namespace HowToFishPvp
 
             if (!IsHost())
             {
-                SyncBalancePads();
+                SyncArenaPieces();
                 if (PvpArena.Built == ArenaMap.IceIsland)
                     PvpArena.EnsureSnowLive();
                 else if (PvpArena.IsIceTheme)
@@ -143,8 +143,8 @@ namespace HowToFishPvp
 
         private void StartLobbyMove()
         {
-            // This guard makes the lobby move run once, and LobbyMoved blocks Update from calling
-            // it again.
+            // This guard stops a second lobby move from starting while one is running, and
+            // LobbyMoved stops Update from calling it again.
             if (_lobbyMove != null) return;
             PvpSession.LobbyMoved = true;
             _lobbyMove = StartCoroutine(MoveLobbyToForest());
@@ -158,15 +158,15 @@ namespace HowToFishPvp
             yield return new WaitUntil(() =>
                 Server.Instance != null && Server.Instance.IsServerInitialized);
 
-            if (CurrentIsland() != 1)
+            if (CurrentIsland() != PvpSession.LobbyIsland)
             {
-                GoToIsland(1);
-                yield return WaitForLiveSpawn(1);
+                GoToIsland(PvpSession.LobbyIsland);
+                yield return WaitForLiveSpawn(PvpSession.LobbyIsland);
             }
             else
-                yield return WaitForLiveSpawn(1);
+                yield return WaitForLiveSpawn(PvpSession.LobbyIsland);
 
-            PvpSession.IslandIndex = 1;
+            PvpSession.IslandIndex = PvpSession.LobbyIsland;
 
             try { GameInfo.ToggleAllCreaturesKilled(true); } catch { }
 
@@ -466,8 +466,7 @@ namespace HowToFishPvp
             if (island < 0) return true;
             var scene = IslandScene();
             if (!scene.IsValid()) return true;
-            int want = island + 1;
-            if (scene.buildIndex == want) return true;
+            if (scene.buildIndex == island + 1) return true;
             try
             {
                 if (OnlineIslandManager.Instance != null && OnlineIslandManager.CurIsland == (byte)island)
@@ -500,16 +499,16 @@ namespace HowToFishPvp
             // Slots are handed out in SnapshotPlayers order, which is sorted by SteamName. The
             // same order is used in CaptureFreeze, so each player's freeze hold matches the slot
             // they were placed on.
-            int pay = 0;
+            int slot = 0;
             for (int i = 0; i < list.Count; i++)
             {
                 var player = list[i];
                 if (player == null) continue;
                 PvpSession.EnsurePlayer(player);
                 // If there are more players than slots, the extra players are not moved at all.
-                if (pay >= _roundPos.Count) break;
-                Vector3 pos = _roundPos[pay];
-                float yaw = pay < _roundYaw.Count ? _roundYaw[pay] : 0f;
+                if (slot >= _roundPos.Count) break;
+                Vector3 pos = _roundPos[slot];
+                float yaw = slot < _roundYaw.Count ? _roundYaw[slot] : 0f;
 
                 // A full pass revives the player, optionally drops their inventory at the slot,
                 // and snaps them there. A settle pass only snaps them and stops their fall, so
@@ -531,7 +530,7 @@ namespace HowToFishPvp
                     StopFall(player);
                     RestorePlayerView(player);
                 }
-                pay++;
+                slot++;
             }
         }
 
@@ -627,7 +626,7 @@ namespace HowToFishPvp
         /// Clients rebuild the arena pieces locally from the round number. Lava is always removed,
         /// and only the layout that matches the current round is kept.
         /// </summary>
-        private static void SyncBalancePads()
+        private static void SyncArenaPieces()
         {
             if (!PvpSession.Queued || !PvpSession.MatchRunning)
             {
@@ -679,7 +678,7 @@ namespace HowToFishPvp
         internal static void ClientSyncArenaNow()
         {
             if (IsHost()) return;
-            try { SyncBalancePads(); } catch { }
+            try { SyncArenaPieces(); } catch { }
         }
 
         /// <summary>
@@ -939,8 +938,8 @@ namespace HowToFishPvp
         private static Vector3 SpawnPos()
         {
             Vector3 p;
-            float y;
-            TryGetLiveSpawn(out p, out y);
+            float yaw;
+            TryGetLiveSpawn(out p, out yaw);
             return p;
         }
 
@@ -1025,17 +1024,17 @@ namespace HowToFishPvp
         {
             _freeze.Clear();
             var list = SnapshotPlayers();
-            int pay = 0;
+            int slot = 0;
             for (int i = 0; i < list.Count; i++)
             {
                 Player p = list[i];
                 if (p == null) continue;
                 // If there are fewer slots than players, the player's current position and look
                 // direction are held instead.
-                Vector3 pos = pay < _roundPos.Count ? _roundPos[pay] : BodyPos(p);
-                float yaw = pay < _roundYaw.Count ? _roundYaw[pay] : LookYaw(p, 0f);
+                Vector3 pos = slot < _roundPos.Count ? _roundPos[slot] : BodyPos(p);
+                float yaw = slot < _roundYaw.Count ? _roundYaw[slot] : LookYaw(p, 0f);
                 _freeze.Add(new FreezeHold { Player = p, Pos = pos, Yaw = yaw });
-                pay++;
+                slot++;
             }
         }
 
@@ -1305,32 +1304,32 @@ namespace HowToFishPvp
             if (mode == 0 && spots.Count > 0)
             {
                 Vector3 a = spots[UnityEngine.Random.Range(0, spots.Count)];
-                float ng = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-                float ngr = UnityEngine.Random.Range(1.4f, 5.5f);
-                return a + new Vector3(Mathf.Cos(ng) * ngr, 0f, Mathf.Sin(ng) * ngr);
+                float ang = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
+                float dist = UnityEngine.Random.Range(1.4f, 5.5f);
+                return a + new Vector3(Mathf.Cos(ang) * dist, 0f, Mathf.Sin(ang) * dist);
             }
             if (mode == 1 && spots.Count >= 2)
             {
                 Vector3 a = spots[UnityEngine.Random.Range(0, spots.Count)];
                 Vector3 b = spots[UnityEngine.Random.Range(0, spots.Count)];
-                Vector3 neck = Vector3.Lerp(a, b, UnityEngine.Random.Range(0.2f, 0.8f));
-                float ng = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-                float ngr = UnityEngine.Random.Range(0.4f, 4.2f);
-                return neck + new Vector3(Mathf.Cos(ng) * ngr, 0f, Mathf.Sin(ng) * ngr);
+                Vector3 between = Vector3.Lerp(a, b, UnityEngine.Random.Range(0.2f, 0.8f));
+                float ang = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
+                float dist = UnityEngine.Random.Range(0.4f, 4.2f);
+                return between + new Vector3(Mathf.Cos(ang) * dist, 0f, Mathf.Sin(ang) * dist);
             }
             if (mode == 2)
             {
-                float ng = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-                float ngr = UnityEngine.Random.Range(0.8f, 8.5f);
-                return mid + new Vector3(Mathf.Cos(ng) * ngr, 0f, Mathf.Sin(ng) * ngr);
+                float ang = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
+                float dist = UnityEngine.Random.Range(0.8f, 8.5f);
+                return mid + new Vector3(Mathf.Cos(ang) * dist, 0f, Mathf.Sin(ang) * dist);
             }
 
             Vector3 any;
             if (PvpArena.TryRandomDrop(out any))
                 return any;
-            float g = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-            float gr = UnityEngine.Random.Range(2f, 10f);
-            return mid + new Vector3(Mathf.Cos(g) * gr, 0f, Mathf.Sin(g) * gr);
+            float fallbackAng = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
+            float fallbackDist = UnityEngine.Random.Range(2f, 10f);
+            return mid + new Vector3(Mathf.Cos(fallbackAng) * fallbackDist, 0f, Mathf.Sin(fallbackAng) * fallbackDist);
         }
 
         private static Vector3 PickIslandDrop(List<Vector3> spots)
@@ -1375,24 +1374,24 @@ namespace HowToFishPvp
             if (mode == 0 && spots.Count > 0)
             {
                 Vector3 a = spots[UnityEngine.Random.Range(0, spots.Count)];
-                float ng = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-                float ngr = UnityEngine.Random.Range(2.5f, 14f);
-                return a + new Vector3(Mathf.Cos(ng) * ngr, 0f, Mathf.Sin(ng) * ngr);
+                float ang = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
+                float dist = UnityEngine.Random.Range(2.5f, 14f);
+                return a + new Vector3(Mathf.Cos(ang) * dist, 0f, Mathf.Sin(ang) * dist);
             }
             if (mode == 1 && spots.Count >= 2)
             {
                 Vector3 a = spots[UnityEngine.Random.Range(0, spots.Count)];
                 Vector3 b = spots[UnityEngine.Random.Range(0, spots.Count)];
-                Vector3 neck = Vector3.Lerp(a, b, UnityEngine.Random.Range(0.15f, 0.85f));
-                float ng = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-                float ngr = UnityEngine.Random.Range(1f, 10f);
-                return neck + new Vector3(Mathf.Cos(ng) * ngr, 0f, Mathf.Sin(ng) * ngr);
+                Vector3 between = Vector3.Lerp(a, b, UnityEngine.Random.Range(0.15f, 0.85f));
+                float ang = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
+                float dist = UnityEngine.Random.Range(1f, 10f);
+                return between + new Vector3(Mathf.Cos(ang) * dist, 0f, Mathf.Sin(ang) * dist);
             }
             if (mode == 2)
             {
-                float ng = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-                float ngr = UnityEngine.Random.Range(span * 0.05f, span * 0.55f);
-                return mid + new Vector3(Mathf.Cos(ng) * ngr, 0f, Mathf.Sin(ng) * ngr);
+                float ang = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
+                float dist = UnityEngine.Random.Range(span * 0.05f, span * 0.55f);
+                return mid + new Vector3(Mathf.Cos(ang) * dist, 0f, Mathf.Sin(ang) * dist);
             }
 
             // _dropSector rotates through eight 45° sectors, each with a random offset inside it,
@@ -1563,8 +1562,9 @@ namespace HowToFishPvp
             // players' average position.
             if (land.sqrMagnitude < 0.01f)
                 land = DropOrigin();
-            // Weapons spawn 11–16 m above the landing point, and SlowDrop holds them at that
-            // height.
+            // Weapons spawn 11–16 m above the landing point, and SlowDrop slows their fall: it caps
+            // their fall speed and, for the first half second, snaps them back if something pushes
+            // them 2 m or more from the spawn point.
             Vector3 pos = land + Vector3.up * UnityEngine.Random.Range(11f, 16f);
             Quaternion rot = Quaternion.Euler(
                 UnityEngine.Random.Range(0f, 360f),
@@ -1574,7 +1574,7 @@ namespace HowToFishPvp
             bool wantPistol = false;
             bool wantRifle = false;
             bool wantKnife = false;
-            bool wantGrenade = false;
+            bool wantGlue = false;
             Item prefab = null;
             // At most one special weapon appears per round. NeedCustomPity forces one once round
             // 16 is reached if none has appeared this match, and otherwise each drop has a 2.2%
@@ -1602,9 +1602,8 @@ namespace HowToFishPvp
                     }
                     else
                     {
-                        wantGrenade = true;
-                        // The fourth special pick uses PvpGlue's prefab and is tracked with the
-                        // wantGrenade flag.
+                        wantGlue = true;
+                        // The fourth special pick is PvpGlue's rope pistol, tracked with wantGlue.
                         prefab = PvpGlue.PistolPrefab();
                     }
                 }
@@ -1613,12 +1612,12 @@ namespace HowToFishPvp
             {
                 // If the chosen special prefab is missing, all flags are cleared, so a normal drop
                 // is not registered as a special one.
-                wantPistol = wantRifle = wantKnife = wantGrenade = false;
+                wantPistol = wantRifle = wantKnife = wantGlue = false;
                 prefab = NextDropPrefab();
             }
             if (prefab == null) return;
 
-            Item spawned = UnityEngine.Object.Instantiate(prefab, pos, rot) as Item;
+            Item spawned = UnityEngine.Object.Instantiate(prefab, pos, rot);
             if (spawned == null) return;
             // The item is unparented and its position is set again both before and after the
             // network spawn, so a prefab parent or the spawn call cannot move it off the drop
@@ -1647,7 +1646,7 @@ namespace HowToFishPvp
                 _customsThisRound++;
                 _customsThisMatch++;
             }
-            else if (wantGrenade)
+            else if (wantGlue)
             {
                 PvpGlue.RegisterSpawned(spawned);
                 _customsThisRound++;
@@ -1905,9 +1904,9 @@ namespace HowToFishPvp
             catch { }
             // The fallback names are looked up last and feed the same dedupe maps, so they add
             // only prefabs that the earlier sources missed.
-            foreach (string ft in FallbackWeapons)
+            foreach (string weapon in FallbackWeapons)
             {
-                try { ConsiderDrop(GameInfo.GetSpawnable(ft), byId, byName); }
+                try { ConsiderDrop(GameInfo.GetSpawnable(weapon), byId, byName); }
                 catch { }
             }
 
@@ -2254,8 +2253,8 @@ namespace HowToFishPvp
             for (int i = 0; i < pool.Count; i++)
             {
                 int isl = pool[i];
-                // Island 4 is excluded from ice rounds.
-                if (snow && isl == 4) continue;
+                // The volcano island is excluded from ice rounds.
+                if (snow && isl == PvpSession.VolcanoIsland) continue;
                 // The preferred picks avoid both the current and the previous island. Each
                 // fallback relaxes one rule, and the last one simply alternates between islands 1
                 // and 2.
@@ -2267,7 +2266,7 @@ namespace HowToFishPvp
                 for (int i = 0; i < pool.Count; i++)
                 {
                     int isl = pool[i];
-                    if (snow && isl == 4) continue;
+                    if (snow && isl == PvpSession.VolcanoIsland) continue;
                     if (isl != cur)
                         pick.Add(isl);
                 }
@@ -2276,7 +2275,7 @@ namespace HowToFishPvp
             {
                 for (int i = 0; i < pool.Count; i++)
                 {
-                    if (snow && pool[i] == 4) continue;
+                    if (snow && pool[i] == PvpSession.VolcanoIsland) continue;
                     pick.Add(pool[i]);
                 }
             }
