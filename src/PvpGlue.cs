@@ -63,10 +63,10 @@ namespace HowToFishPvp
             if (sh == null) sh = Shader.Find("Universal Render Pipeline/Lit");
             if (sh == null) return null;
             _strandMat = new Material(sh);
-            Color gr = new Color(0.42f, 0.26f, 0.12f, 1f);
-            _strandMat.color = gr;
-            if (_strandMat.HasProperty("_BaseColor")) _strandMat.SetColor("_BaseColor", gr);
-            if (_strandMat.HasProperty("_Color")) _strandMat.SetColor("_Color", gr);
+            Color ropeColor = new Color(0.42f, 0.26f, 0.12f, 1f);
+            _strandMat.color = ropeColor;
+            if (_strandMat.HasProperty("_BaseColor")) _strandMat.SetColor("_BaseColor", ropeColor);
+            if (_strandMat.HasProperty("_Color")) _strandMat.SetColor("_Color", ropeColor);
             return _strandMat;
         }
 
@@ -516,7 +516,8 @@ namespace HowToFishPvp
 
         /// <summary>
         /// Snaps both feet onto the ground under the hips by writing the leg component's private
-        /// step state. If any field or method is absent, the foot falls back to a fresh Legs.Reset.
+        /// step state. Missing fields or methods are skipped; only an exception falls back to
+        /// Legs.Reset.
         /// </summary>
         private static void PlantFeetNow(Player p)
         {
@@ -536,7 +537,7 @@ namespace HowToFishPvp
                 Vector3[] last = AccessTools.Field(typeof(PlayerLegs), "_lastStepPos")?.GetValue(legs) as Vector3[];
                 Vector3[] next = AccessTools.Field(typeof(PlayerLegs), "_nextStepPos")?.GetValue(legs) as Vector3[];
                 float[] pct = AccessTools.Field(typeof(PlayerLegs), "_curStepPercent")?.GetValue(legs) as float[];
-                bool[] pos = AccessTools.Field(typeof(PlayerLegs), "_jumpPosIsLast")?.GetValue(legs) as bool[];
+                bool[] jumpPosIsLast = AccessTools.Field(typeof(PlayerLegs), "_jumpPosIsLast")?.GetValue(legs) as bool[];
                 Vector3[] jump = AccessTools.Field(typeof(PlayerLegs), "_jumpFeetPos")?.GetValue(legs) as Vector3[];
                 float straddle = 0.18f;
                 try { straddle = (float)AccessTools.Field(typeof(PlayerLegs), "_spaceBetweenFeet").GetValue(legs); }
@@ -564,10 +565,10 @@ namespace HowToFishPvp
 
                 Transform body = p.Body != null ? p.Body.LowerBody : null;
                 Vector3 hip = body != null ? body.position : p.Transform.position;
-                Vector3 fwd = p.Transform.right;
+                Vector3 right = p.Transform.right;
                 for (int i = 0; i < 2; i++)
                 {
-                    Vector3 side = (i == 0 ? fwd : -fwd) * straddle;
+                    Vector3 side = (i == 0 ? right : -right) * straddle;
                     Vector3 rest;
                     if (jump != null && jump.Length > i)
                     {
@@ -607,7 +608,7 @@ namespace HowToFishPvp
                     // Step progress 1 and last = next = target means the step is already complete,
                     // so no stride animates from the old spot.
                     if (pct != null && pct.Length > i) pct[i] = 1f;
-                    if (pos != null && pos.Length > i) pos[i] = false;
+                    if (jumpPosIsLast != null && jumpPosIsLast.Length > i) jumpPosIsLast[i] = false;
                     try { defFoot?.Invoke(legs, new object[] { i }); }
                     catch { }
                 }
@@ -716,7 +717,7 @@ namespace HowToFishPvp
 
         /// <summary>
         /// The seen set stops a player on several strands from getting the hang forces more than
-        /// once per tick. The local player is already handled above.
+        /// once per tick. The local player is handled in TickRagdollState.
         /// </summary>
         private static void TickHangIfOwned(Player p, HashSet<Player> seen)
         {
@@ -857,9 +858,9 @@ namespace HowToFishPvp
         private static void GlueAt(Vector3 pos, Player shooter)
         {
             if (!IsHost()) return;
-            // Debounce: a second request within 0.1 s that lands within about 0.45 m (0.2 squared)
-            // of the previous one is dropped. This stops one shot reported by both the hit and the
-            // shoot hooks from counting twice.
+            // Debounce: a second request within 0.1 s that lands within about 0.45 m (squared
+            // distance under 0.2) of the previous one is dropped. This stops one shot reported by
+            // both the hit and the shoot hooks from counting twice.
             if (Time.time - _lastAt < 0.1f)
             {
                 if ((pos - _lastPos).sqrMagnitude < 0.2f) return;
@@ -934,11 +935,11 @@ namespace HowToFishPvp
                 restLen = dist * 0.42f;
             else if (anchor.y > vb.y + 1.75f)
             {
-                float rw = anchor.y - vb.y;
-                float rhor = Vector2.Distance(new Vector2(anchor.x, anchor.z),
+                float rise = anchor.y - vb.y;
+                float horiz = Vector2.Distance(new Vector2(anchor.x, anchor.z),
                     new Vector2(vb.x, vb.z));
-                float drop = Mathf.Clamp(rw * 0.38f, 1.35f, Mathf.Max(1.8f, rw - 1.7f));
-                restLen = Mathf.Sqrt(rhor * rhor + drop * drop);
+                float drop = Mathf.Clamp(rise * 0.38f, 1.35f, Mathf.Max(1.8f, rise - 1.7f));
+                restLen = Mathf.Sqrt(horiz * horiz + drop * drop);
                 restLen = Mathf.Min(restLen, dist * 0.5f);
             }
             else
@@ -947,20 +948,20 @@ namespace HowToFishPvp
             restLen = Mathf.Clamp(restLen, 1.2f, 40f);
             PruneDead();
             AddRope(victim, anchor, restLen, other);
-            ulong poutherSteam = SteamOf(other);
+            ulong otherSteam = SteamOf(other);
             PvpSync.Send("glue " +
                 anchor.x.ToString("F2", CultureInfo.InvariantCulture) + " " +
                 anchor.y.ToString("F2", CultureInfo.InvariantCulture) + " " +
                 anchor.z.ToString("F2", CultureInfo.InvariantCulture) + " " +
                 SteamOf(victim) + " " +
                 restLen.ToString("F2", CultureInfo.InvariantCulture) + " " +
-                poutherSteam);
+                otherSteam);
         }
 
         internal static void HearTag(ulong steam)
         {
             if (steam == 0) return;
-            TagUntil[steam] = Time.time + 8f;
+            TagUntil[steam] = Time.time + PendingSecs;
         }
 
         internal static void HearGlueFx(Vector3 pos, ulong victimSteam)
@@ -1003,8 +1004,8 @@ namespace HowToFishPvp
         }
 
         /// <summary>
-        /// Expired tags are collected before removal so the dictionary is not changed during
-        /// enumeration.
+        /// Expired pending shots are collected before removal so the dictionary is not changed
+        /// during enumeration.
         /// </summary>
         internal static void FixedTick()
         {
@@ -1925,8 +1926,7 @@ namespace HowToFishPvp
             if (p == null || (!IsRoped(p) && !IsRopeRagdolled(p))) return true;
             try
             {
-                MethodInfo sync = AccessTools.Method(typeof(PlayerLegs), "SyncPositionSpace");
-                sync?.Invoke(__instance, null);
+                AccessTools.Method(typeof(PlayerLegs), "SyncPositionSpace")?.Invoke(__instance, null);
             }
             catch
             {
@@ -1936,8 +1936,7 @@ namespace HowToFishPvp
             {
                 for (int i = 0; i < 2; i++)
                 {
-                    MethodInfo rot = AccessTools.Method(typeof(PlayerLegs), "ApplyRotToFoot", new Type[] { typeof(int) });
-                    rot?.Invoke(__instance, new object[] { i });
+                    AccessTools.Method(typeof(PlayerLegs), "ApplyRotToFoot", new Type[] { typeof(int) })?.Invoke(__instance, new object[] { i });
                 }
             }
             catch

@@ -123,8 +123,7 @@ namespace HowToFishPvp
             _line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             _line.receiveShadows = false;
             if (mat != null) _line.sharedMaterial = mat;
-            var rope = new Color(0.45f, 0.28f, 0.14f, 1f);
-            _line.startColor = rope;
+            _line.startColor = new Color(0.45f, 0.28f, 0.14f, 1f);
             _line.endColor = new Color(0.38f, 0.22f, 0.10f, 1f);
             _line.enabled = true;
         }
