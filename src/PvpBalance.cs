@@ -135,7 +135,7 @@ internal static class PvpBalance
         MoveToIslandScene(_root);
 
         int count = BenchCount(playerCount);
-        float spacing = 3.5500002f;
+        float spacing = BenchAlong + JumpGap;
         // The first bench is offset back by half the row length so the row is centred on the
         // open-water point. With 6 benches the ends sit 2.5 spacings either side of the centre.
         Vector3 first = center - _along * ((count - 1) * 0.5f * spacing);
@@ -200,8 +200,8 @@ internal static class PvpBalance
             string n = t.gameObject.name.ToLowerInvariant();
             if (n.IndexOf("bench") < 0)
                 continue;
-            // Exact "benchsmall" names score 0 and any other bench scores 2; objects with no mesh
-            // get 5 added, so a visible match always wins over an empty one.
+            // Names containing "benchsmall" score 0 and any other bench scores 2; objects with no
+            // mesh get 5 added, so a visible match always wins over an empty one.
             int score = (n.IndexOf("benchsmall") >= 0) ? 0 : 2;
             if (t.GetComponentInChildren<MeshFilter>() == null && t.GetComponentInChildren<MeshRenderer>() == null)
                 score += 5;
@@ -263,8 +263,8 @@ internal static class PvpBalance
 
     static Mesh FindBenchMesh(GameObject template)
     {
-        // The mesh is cached across rebuilds, so the template is searched only the first time a
-        // usable mesh is found.
+        // The mesh is cached across rebuilds, so the template is searched only until a usable
+        // mesh is found.
         if (_cachedMesh != null)
             return _cachedMesh;
 
@@ -485,7 +485,7 @@ internal static class PvpBalance
         try { mask = (int)GameInfo.LevelLayer; } catch { }
         try { mask |= (int)GameInfo.CanJumpOnLayers; } catch { }
         if (mask == 0)
-            mask = -5;
+            mask = Physics.DefaultRaycastLayers;
 
         Vector3[] dirs =
         {

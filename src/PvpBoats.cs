@@ -17,9 +17,9 @@ namespace HowToFishPvp
         private static readonly List<Quaternion> _slotRot = new List<Quaternion>();
 
         /// <summary>
-        /// When set, PickBoat returns this boat before any other check, even outside a round. Hover
-        /// and DriveThis set it only around the original calls, so it must be cleared after each of
-        /// them.
+        /// When set, PickBoat returns this boat before any other check, even outside a round.
+        /// HoverUseThis/HoverClear set it around the original Hover call, and DriveThis around its
+        /// driver calls (it then skips the original Interact), so it must be cleared after each.
         /// </summary>
         private static Boat _redirect;
         // Player whose boat input is being handled; set around the input and
@@ -146,7 +146,8 @@ namespace HowToFishPvp
             UnlockAll();
         }
 
-        // True when the player is near a round boat and no lower than 0.9 below its deck.
+        // True when the player is near a round boat and higher than 0.9 below its StandOn
+        // point (0.45 below the deck when it has one).
         internal static bool IsStandingOnBoat(Player player)
         {
             if (!IsRound || player == null)

@@ -247,7 +247,7 @@ namespace HowToFishPvp
         /// </summary>
         private static Texture FindDarkRockTexture()
         {
-            Material best = null; float bestL = 999f;
+            Material best = null; float bestScore = 999f;
             Renderer[] all = Object.FindObjectsOfType<Renderer>();
             if (all == null) return null;
             for (int i = 0; i < all.Length; i++)
@@ -268,7 +268,7 @@ namespace HowToFishPvp
                 if (c.r > c.g + 0.15f) continue;
                 float score = luma + sat * 0.5f;
                 if (nm.IndexOf("rock") >= 0 || nm.IndexOf("stone") >= 0) score -= 0.1f;
-                if (score < bestL) { bestL = score; best = r.sharedMaterial; }
+                if (score < bestScore) { bestScore = score; best = r.sharedMaterial; }
             }
             if (best == null) return null;
             if (best.mainTexture != null) return best.mainTexture;
@@ -333,9 +333,9 @@ namespace HowToFishPvp
                     if (cur != null)
                     {
                         _savedWaterMat = cur;
-                        Material om;
-                        if (!cloneMap.TryGetValue(cur, out om)) om = TintClone(cur);
-                        fiMat.SetValue(_waterManager, om);
+                        Material tinted;
+                        if (!cloneMap.TryGetValue(cur, out tinted)) tinted = TintClone(cur);
+                        fiMat.SetValue(_waterManager, tinted);
                     }
                 }
             }
