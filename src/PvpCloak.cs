@@ -655,8 +655,8 @@ namespace HowToFishPvp
         private static void AfterDrop(Item __instance)
         {
             if (__instance == null || !IsCloak(__instance)) return;
-            // This fires only when the item has no holder after the drop; it then clears the used
-            // flag so a pickup cloaks again.
+            // This runs on every drop; only when a cloak is left with no holder (and there is a
+            // local player) does it clear the used flag, so a pickup cloaks again.
             if (Player.LocalPlayer != null && __instance.Holder == null) _localUsed = false;
         }
         [HarmonyPatch(typeof(Tool), "TryActivateAnimatedHands")]

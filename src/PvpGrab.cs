@@ -240,8 +240,8 @@ namespace HowToFishPvp
             if (me == null || me.CamObject == null) return false;
 
             RaycastHit hit;
-            Player thing;
-            if (!AimHit(me, out hit, out thing)) return false;
+            Player hitPlayer;
+            if (!AimHit(me, out hit, out hitPlayer)) return false;
 
             _anchor = hit.transform;
             _localPoint = _anchor.InverseTransformPoint(hit.point);
@@ -254,10 +254,10 @@ namespace HowToFishPvp
             Vector3 pos = rb != null ? rb.position : Body(me);
             _localBody = _anchor.InverseTransformPoint(pos);
 
-            if (thing != null && thing != me && !Dead(thing))
+            if (hitPlayer != null && hitPlayer != me && !Dead(hitPlayer))
             {
                 _kind = Kind.Player;
-                _victim = thing;
+                _victim = hitPlayer;
             }
             else
             {
@@ -297,7 +297,7 @@ namespace HowToFishPvp
 
             RaycastHit[] hits = Physics.RaycastAll(origin, fwd, range, mask, QueryTriggerInteraction.Ignore);
             if (hits == null || hits.Length == 0)
-                hits = Physics.RaycastAll(origin, fwd, range, -5, QueryTriggerInteraction.Ignore);
+                hits = Physics.RaycastAll(origin, fwd, range, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
 
             float nearest = range + 0.01f;
             bool ok = false;
@@ -324,7 +324,7 @@ namespace HowToFishPvp
             try { m |= GameInfo.PlayerLayers.value; } catch { }
             try { m |= GameInfo.CanJumpOnLayers.value; } catch { }
             try { m |= GameInfo.BoatLayer.value; } catch { }
-            if (m == 0) m = -5;
+            if (m == 0) m = Physics.DefaultRaycastLayers;
             return m;
         }
 
@@ -406,8 +406,8 @@ namespace HowToFishPvp
             ulong me = Sid(Player.LocalPlayer);
             if (me == 0) return;
             _toldHost = true;
-            string pIn = me + " " + F(grab.x) + " " + F(grab.y) + " " + F(grab.z);
-            PvpSync.Send("a " + pIn);
+            string arms = me + " " + F(grab.x) + " " + F(grab.y) + " " + F(grab.z);
+            PvpSync.Send("a " + arms);
 
             string g = "";
             if (drag && _victim != null)
@@ -416,7 +416,7 @@ namespace HowToFishPvp
                 if (vic != 0) g = vic + " " + F(dest.x) + " " + F(dest.y) + " " + F(dest.z);
                 if (!IsHost() && g.Length > 0) PvpSync.Send("g " + g);
             }
-            if (!IsHost()) PvpSync.SetMemberGrab(g, pIn);
+            if (!IsHost()) PvpSync.SetMemberGrab(g, arms);
         }
 
         // ---------- hand view ----------
@@ -467,8 +467,7 @@ namespace HowToFishPvp
             {
                 if (me != null && me.Punching != null)
                 {
-                    object v = AccessTools.Field(typeof(PlayerPunching), "_hitRots").GetValue(me.Punching);
-                    Vector3[] arr = v as Vector3[];
+                    Vector3[] arr = AccessTools.Field(typeof(PlayerPunching), "_hitRots").GetValue(me.Punching) as Vector3[];
                     if (arr != null && side >= 0 && side < arr.Length) return arr[side];
                 }
             }
@@ -495,10 +494,8 @@ namespace HowToFishPvp
             if (player == null || player.Punching == null) return false;
             try
             {
-                object a = AccessTools.Field(typeof(PlayerPunching), "_isAttacking").GetValue(player.Punching);
-                if (AnyTrue(a as bool[])) return true;
-                object r = AccessTools.Field(typeof(PlayerPunching), "_isReturning").GetValue(player.Punching);
-                if (AnyTrue(r as bool[])) return true;
+                if (AnyTrue(AccessTools.Field(typeof(PlayerPunching), "_isAttacking").GetValue(player.Punching) as bool[])) return true;
+                if (AnyTrue(AccessTools.Field(typeof(PlayerPunching), "_isReturning").GetValue(player.Punching) as bool[])) return true;
             }
             catch { }
             return false;
@@ -604,14 +601,12 @@ namespace HowToFishPvp
         static Rigidbody Rig(Player p)
         {
             if (p == null || p.Movement == null) return null;
-            object o = AccessTools.Field(typeof(PlayerMovement), "_rig").GetValue(p.Movement);
-            return o as Rigidbody;
+            return AccessTools.Field(typeof(PlayerMovement), "_rig").GetValue(p.Movement) as Rigidbody;
         }
 
         static Player OwnerOf(PlayerHands hands)
         {
-            object o = AccessTools.Field(typeof(PlayerHands), "_player").GetValue(hands);
-            return o as Player;
+            return AccessTools.Field(typeof(PlayerHands), "_player").GetValue(hands) as Player;
         }
 
         static ulong Sid(Player player)

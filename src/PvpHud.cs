@@ -81,7 +81,7 @@ namespace HowToFishPvp
         {
             // Players are registered in the session first, so each one has a score key before
             // OrderedScores reads it.
-            TrackAlivePlayers();
+            TrackPlayers();
             List<ScoreEntry> order = OrderedScores();
 
             // Rows are only ever added, never destroyed; spare rows are hidden instead, so the
@@ -111,13 +111,14 @@ namespace HowToFishPvp
             }
         }
 
-        private static void TrackAlivePlayers()
+        private static void TrackPlayers()
         {
             if (PlayerManager.Players == null ) { return; }
             foreach (Player p in PlayerManager.Players) { PvpSession.EnsurePlayer(p); }
         }
 
-        /// <summary>Build the score list live from alive players so it never goes stale.</summary>
+        /// <summary>Build the score list live from all of PlayerManager.Players so it never goes
+        /// stale.</summary>
         private static List<ScoreEntry> OrderedScores()
         {
             List<ScoreEntry> list = new List<ScoreEntry>();

@@ -117,14 +117,14 @@ namespace HowToFishPvp
             for (int i = 0; i < buttons.Length; i++) buttons[i].onClick = new Button.ButtonClickedEvent();
 
             TMP_Text[] texts = go.GetComponentsInChildren<TMP_Text>(true);
-            TMP_Text title2 = null;
+            TMP_Text titleText = null;
             for (int i = 0; i < texts.Length; i++)
             {
                 TMP_Text t = texts[i];
                 if (t == null) continue;
                 string tx = (t.text ?? "").Trim().ToLowerInvariant();
                 // Only the first matching text becomes the title; later matches are skipped.
-                if (title2 != null) continue;
+                if (titleText != null) continue;
                 if ((tx == "difficulty" || tx == "session type" || tx == "friendly fire" ||
                     t.name.IndexOf("Title", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     t.name.IndexOf("DifficultyText", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -132,12 +132,12 @@ namespace HowToFishPvp
                      t.name.IndexOf("Holder", StringComparison.OrdinalIgnoreCase) < 0)) &&
                     (t.transform.parent == go.transform || t.name.EndsWith("Text") || t.name.Contains("Title")))
                 {
-                    title2 = t;
+                    titleText = t;
                 }
             }
             // With no match, the first text becomes the title.
-            if (title2 == null && texts.Length > 0) title2 = texts[0];
-            if (title2 != null) title2.text = title;
+            if (titleText == null && texts.Length > 0) titleText = texts[0];
+            if (titleText != null) titleText.text = title;
 
             TMP_Text value = null;
             // The first remaining text shows the value; any others are turned off so stale labels
@@ -145,7 +145,7 @@ namespace HowToFishPvp
             for (int i = 0; i < texts.Length; i++)
             {
                 TMP_Text t = texts[i];
-                if (t == null || t == title2) continue;
+                if (t == null || t == titleText) continue;
                 if (value == null)
                 {
                     value = t;
@@ -246,7 +246,7 @@ namespace HowToFishPvp
                 if (row.gameObject == _roundsRow) continue;
                 if (row.gameObject == _lengthRow) continue;
                 if (OwnsPvpRow(row)) continue;
-                if (OwnsDeepLayout(row)) continue;
+                if (HoldsSeveralRows(row)) continue;
                 // Rows already inactive are left out, so restoring them does not turn on rows the
                 // game had hidden.
                 if (!row.gameObject.activeSelf) continue;
@@ -307,14 +307,14 @@ namespace HowToFishPvp
                 }
                 // A container of several rows is skipped so a whole section is not taken for one
                 // row.
-                if (hasCtl && t.childCount >= 2 && !OwnsDeepLayout(t)) return t;
+                if (hasCtl && t.childCount >= 2 && !HoldsSeveralRows(t)) return t;
                 t = t.parent;
             }
             return from.parent;
         }
 
         // True if t holds two or more child rows (not a row itself).
-        private static bool OwnsDeepLayout(Transform t)
+        private static bool HoldsSeveralRows(Transform t)
         {
             int rows = 0;
             for (int i = 0; i < t.childCount; i++)
