@@ -57,11 +57,11 @@ namespace HowToFishPvp
             {
                 PlayerTutorial pt = PlayerTutorial.Instance;
                 if (pt == null) return;
-                CanvasGroup go = AccessTools.Field(typeof(PlayerTutorial), "_tutorialGroup").GetValue(pt) as CanvasGroup;
-                if (go != null)
+                CanvasGroup group = AccessTools.Field(typeof(PlayerTutorial), "_tutorialGroup").GetValue(pt) as CanvasGroup;
+                if (group != null)
                 {
-                    go.alpha = 0f;
-                    go.gameObject.SetActive(false);
+                    group.alpha = 0f;
+                    group.gameObject.SetActive(false);
                 }
                 RectTransform holder = AccessTools.Field(typeof(PlayerTutorial), "_tutorialHolder").GetValue(pt) as RectTransform;
                 if (holder != null) holder.gameObject.SetActive(false);
@@ -148,7 +148,7 @@ namespace HowToFishPvp
                 MenuPatch.ApplyPvpSaveIslands();
                 PvpController.UnlockAllIslands();
                 if (__instance != null && __instance.IsServerInitialized)
-                    __instance.SpawnIsland(1);
+                    __instance.SpawnIsland(PvpSession.LobbyIsland);
             }
             catch (System.Exception e)
             {
@@ -168,8 +168,8 @@ namespace HowToFishPvp
             try
             {
                 OnlineIslandManager.ToggleTeleportPlayers(true);
-                IslandManager.LoadIsland(1);
-                IslandManager.OnIslandChange(1);
+                IslandManager.LoadIsland(PvpSession.LobbyIsland);
+                IslandManager.OnIslandChange(PvpSession.LobbyIsland);
             }
             catch (System.Exception e)
             {

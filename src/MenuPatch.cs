@@ -73,7 +73,7 @@ namespace HowToFishPvp
         {
             SaveManager.ServerSaveObject save = SaveManager.CurServerSave;
             if (save == null) return;
-            save.SpawnedIsland = 1;
+            save.SpawnedIsland = PvpSession.LobbyIsland;
             save.MaxIsland = 255;
         }
 

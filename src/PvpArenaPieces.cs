@@ -156,8 +156,7 @@ namespace HowToFishPvp
                 // The cap compares squared lengths to avoid a square root. A blend above 22 m/s is
                 // rescaled to exactly 22 m/s and keeps its direction.
                 if (blend.sqrMagnitude > 22f * 22f) blend = blend.normalized * 22f;
-                Vector3 d = new Vector3(blend.x, after.y, blend.z);
-                CurVel.SetValue(__instance, d);
+                CurVel.SetValue(__instance, new Vector3(blend.x, after.y, blend.z));
                 if (Rig != null)
                 {
                     Rigidbody rb = Rig.GetValue(__instance) as Rigidbody;

@@ -96,8 +96,8 @@ namespace HowToFishPvp
         {
             try
             {
-                Player dl = AccessTools.Field(typeof(PlayerDying), "_player").GetValue(__instance) as Player;
-                if (PvpGlue.IsRopeRagdolled(dl)) return true;
+                Player player = AccessTools.Field(typeof(PlayerDying), "_player").GetValue(__instance) as Player;
+                if (PvpGlue.IsRopeRagdolled(player)) return true;
             }
             catch { }
             if (!PvpSession.Queued) return true;
